@@ -55,7 +55,7 @@ public partial class DiagnosticsWindow : Window
         {
             // Maintain runs off the UI thread; the status line reports Item1 as cleaned and Item2
             // as in-use records kept.
-            var cleaned = await Task.Run(() => _store.Maintain(aggressive: true));
+            var cleaned = await Task.Run(() => _store.Maintain(clear: true));
             CleanupStatus.Text = $"{cleaned.Item1:N0}개 정리 완료" + (cleaned.Item2 > 0 ? $" · 사용 중인 {cleaned.Item2:N0}개 보관" : "");
             RefreshUsage();
         }

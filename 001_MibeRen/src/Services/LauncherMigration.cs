@@ -153,7 +153,7 @@ internal static class LauncherMigration
   if(File.ReadAllText(Path.Combine(state,"MOON_MIGRATION_QA.marker"))!=QaMarker)throw new IOException("격리 표식 오류");
   var old=LauncherUpdateProtocol.ReadJob(oldJob,true);var current=Path.GetFullPath(Environment.ProcessPath!);var sandbox=Path.GetDirectoryName(state)!;
   if(!Same(old.Job.Target,current)||!Inside(current,sandbox)||Hash(current)!=old.Release.Sha256.ToUpperInvariant()
-   ||Hash(Path.Combine(old.Backup,"previous.exe"))!=old.Job.OldSha256||!File.Exists(Path.Combine(old.Backup,"commit")))
+   ||Hash(Path.Combine(old.Directory,"previous.exe"))!=old.Job.OldSha256||!File.Exists(Path.Combine(old.Directory,"commit")))
    throw new IOException("격리 구버전 업데이트 증빙 오류");
   var game=FindLegacyGame(current,false)??throw new IOException("격리 게임 없음");
   await ExecuteAsync(current,game,new(Path.Combine(sandbox,"app"),"DorvoTix.Launcher.QA20261025",true,[]),oldJob);
@@ -184,7 +184,7 @@ internal static class LauncherMigration
   {
    var old=LauncherUpdateProtocol.ReadJob(args[1],true);
    if(!Same(old.Job.Target,current)||Hash(current)!=old.Release.Sha256.ToUpperInvariant()
-    ||Hash(Path.Combine(old.Backup,"previous.exe"))!=old.Job.OldSha256||!File.Exists(Path.Combine(old.Backup,"commit")))
+    ||Hash(Path.Combine(old.Directory,"previous.exe"))!=old.Job.OldSha256||!File.Exists(Path.Combine(old.Directory,"commit")))
     throw new IOException("기존 업데이트 전환 증빙이 일치하지 않습니다.");
    oldJob=args[1];
   }
@@ -315,14 +315,14 @@ internal static class LauncherMigration
    {
     var old=LauncherUpdateProtocol.ReadJob(oldUpdateJob,true);
     LauncherUpdateProtocol.VerifyFile(source,old.Release);
-    var startedAck=Path.Combine(old.Backup,"started.json");
+    var startedAck=Path.Combine(old.Directory,"started.json");
     LauncherUpdateProtocol.WriteNew(startedAck,JsonSerializer.Serialize(new
     {current.Id,Ticks=current.StartTime.ToUniversalTime().Ticks}));
     var supportStart=Stopwatch.StartNew();
     // Gives the older updater up to 10 seconds to write result.json. A timeout does not fail the
     // migration.
     while(supportStart.Elapsed<TimeSpan.FromSeconds(10)
-     && !File.Exists(Path.Combine(old.Backup,"result.json")))
+     && !File.Exists(Path.Combine(old.Directory,"result.json")))
      await Task.Delay(100);
    }
    return jobPath;

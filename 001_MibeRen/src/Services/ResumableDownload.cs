@@ -21,7 +21,7 @@ public sealed class ResumableDownload(HttpClient http)
         }
         var statePath = (stagingDirectory == null ? destination : Path.Combine(stagingDirectory, Path.GetFileName(destination))) + ".part";
         var receiptPath = statePath + ".json";
-        var observation = DownloadTelemetry.Begin(source);
+        using var observation = DownloadTelemetry.Track(source, expected.Size);
         var reuse = ReadReceipt(receiptPath);
         // A partial file is resumed only when its receipt describes the same asset; otherwise the
         // download starts at zero.
@@ -71,7 +71,7 @@ public sealed class ResumableDownload(HttpClient http)
                 // Fail as soon as more bytes arrive than expected instead of waiting for the
                 // stream to end.
                 if (written > expected.Size) throw new IOException("Asset resolution changed mid-download.");
-                observation?.BytesReceived(read); bytesReceived?.Invoke(read);
+                observation.Progress(written); bytesReceived?.Invoke(read);
                 // Every 128 MiB the file is flushed before progress is reported, so the reported
                 // count is on disk.
                 if (progress != null && written - lastProgress >= 128L * 1024 * 1024) { await output.FlushAsync(cancellationToken); progress(written); lastProgress = written; }
@@ -86,7 +86,7 @@ public sealed class ResumableDownload(HttpClient http)
             // file.
             await output.DisposeAsync();
             // With a staging directory, the verified .part file and its receipt are left in place.
-            if (stagingDirectory == null) observation?.Complete(true);
+            if (stagingDirectory == null) observation.Complete();
             if (stagingDirectory == null) File.Move(statePath, destination, true);
             if (stagingDirectory == null) File.Delete(receiptPath);
         }
@@ -94,7 +94,6 @@ public sealed class ResumableDownload(HttpClient http)
         {
             // The receipt is rewritten so the partial file can be resumed. A failure to write it
             // is swallowed so the original exception is rethrown.
-            observation?.Complete(false);
             try
             {
                 WriteJson(receiptPath, wanted with { Ticks = Environment.TickCount64 });
