@@ -33,7 +33,7 @@ public sealed class PatchSite : IAsyncDisposable
         var path = Path.Combine(Served, "updates", relative);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllBytes(path, bytes);
-        return new PatchFile { Path = relative, Size = bytes.Length, Sha256 = Convert.ToHexString(SHA256.HashData(bytes)) };
+        return new PatchFile { Path = relative, Size = bytes.Length, Sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes)) };
     }
 
     public void WriteManifest(string version, params PatchFile[] files)

@@ -23,6 +23,8 @@ public sealed class PatchService
             FullClientInstaller.ValidateRelative(file.Path);
             if (file.Size < 0 || file.Sha256.Length != 64 || !file.Sha256.All(Uri.IsHexDigit))
                 throw new InvalidDataException("패치 파일 정보가 올바르지 않습니다: " + file.Path);
+            // ResumableDownload compares the upper-case hex that Convert.ToHexString gives.
+            file.Sha256 = file.Sha256.ToUpperInvariant();
             Source(config, file);
         }
         return manifest;
