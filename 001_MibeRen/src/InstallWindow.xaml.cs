@@ -217,7 +217,7 @@ public partial class InstallWindow : Window
             // The connection is saved only if no cancel arrived before this point.
             _operation.Token.ThrowIfCancellationRequested();
             // 기존 클라이언트는 다시 복사하지 않고 연결만 저장한다.
-            InstalledPaths.Connect(selected, promote: false);
+            InstalledPaths.Connect(selected, managed: false);
             _config.ClientRoot = selected;
             _settings.Save(_config);
 
@@ -302,8 +302,8 @@ public partial class InstallWindow : Window
             {
                 var ex = new IOException(blocker);
                 LauncherFailureReport.Annotate(ex, new LauncherFailureReport.Context(
-                    Activity: "install_game_guard", Archive: "", ExpectedSha256: "",
-                    ExpectedSize: 0, ReportedVersion: _installer.Package.Version, PreviousError: "game_running"));
+                    Stage: "install_game_guard", RelativePath: "", ExpectedSha256: "",
+                    ExpectedBytes: 0, TargetVersion: _installer.Package.Version, ReasonCode: "game_running"));
                 throw ex;
             }
 
@@ -311,7 +311,7 @@ public partial class InstallWindow : Window
             InstalledPaths.ValidateGameRoot(root);
             // The root is connected and saved before installing. A stopped install therefore
             // reopens at this folder, whose state file marks it as resumable.
-            InstalledPaths.Connect(root, promote: true);
+            InstalledPaths.Connect(root, managed: true);
             _config.ClientRoot = root;
             _settings.Save(_config);
 

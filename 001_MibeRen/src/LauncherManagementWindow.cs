@@ -31,7 +31,7 @@ public sealed class LauncherManagementWindow : Window
             root.Children.Add(new TextBlock { Text = "이 런처는 들어 있는 게임 폴더를 그대로 사용합니다. 폴더를 USB나 다른 드라이브로 옮겨도 폴더 안의 MibeRen.exe를 실행하면 됩니다.", Margin = new Thickness(0,0,0,12), TextWrapping = TextWrapping.Wrap, Foreground = Brushes.LightGray });
         // Connect is disabled only for an in-place launcher whose folder already holds a full
         // client. A non-portable launcher always allows connect.
-        var connect = new Button { Content = portable ? "이 폴더에 게임 설치 이어서 하기" : "기존 게임 연결 / 새 게임 설치", Padding = new Thickness(12), Margin = new Thickness(0,0,0,10), IsEnabled = !portable || !FullClientInstaller.IsInstalled(InstalledPaths.InPlaceRoot) }; connect.Click += (_, _) => ConnectRequested?.Invoke(); root.Children.Add(connect);
+        var connect = new Button { Content = portable ? "이 폴더에 게임 설치 이어서 하기" : "기존 게임 연결 / 새 게임 설치", Padding = new Thickness(12), Margin = new Thickness(0,0,0,10), IsEnabled = InstalledPaths.CanPrepareUnavailableGame(InstalledPaths.InPlaceRoot) }; connect.Click += (_, _) => ConnectRequested?.Invoke(); root.Children.Add(connect);
         var repair = new Button { Content = "전체 파일 검사 및 복구", Padding = new Thickness(12), IsEnabled = profile is not null }; repair.Click += (_, _) => RepairRequested?.Invoke(); root.Children.Add(repair);
         // Removal is offered only for installs with origin "NewManaged", so a linked existing game
         // is never offered for removal.

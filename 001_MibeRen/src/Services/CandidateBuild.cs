@@ -1,9 +1,3 @@
-using System.Collections.Generic;
-using System.Windows.Controls;
-using System.Windows.Media.Imaging;
-using System.Text.Json;
-using MibeRen.Models;
-
 namespace MibeRen.Services;
 
 /// <summary>

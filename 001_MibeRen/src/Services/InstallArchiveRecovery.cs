@@ -109,7 +109,7 @@ internal static class InstallArchiveRecovery
                     // The verified marker, partial metadata, partial data and the volume itself
                     // are all removed, so the fetch starts fresh and does not resume from corrupt
                     // bytes.
-                    foreach (var suffix in new[] { ".moon-verified.json", ".moon-part.json", ".moon-part", "" })
+                    foreach (var suffix in new[] { ".moon-verified.json", ".part.json", ".part", "" })
                     {
                         var partial = FullClientInstaller.Destination(root, chunk + suffix);
                         if (File.Exists(partial)) File.Delete(partial);

@@ -296,6 +296,12 @@ public static class InstalledPaths
         ResumableDownload.WriteJson(ProfilePath, profile);
     }
 
+    /// <summary>
+    /// Another game folder can be chosen or a new install started unless this launcher sits in a
+    /// game folder that already holds a finished install.
+    /// </summary>
+    internal static bool CanPrepareUnavailableGame(string? root) => !IsInPlace || !FullClientInstaller.IsInstalled(root);
+
     public static FileStream Lease(string root)
     {
         root = Root(root);

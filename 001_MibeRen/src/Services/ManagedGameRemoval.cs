@@ -1,0 +1,46 @@
+using System.Text.Json;
+using MibeRen.Models;
+
+namespace MibeRen.Services;
+
+/// <summary>
+/// Removes the game files the launcher's install recorded. A file whose hash no longer matches the
+/// record, and every protected path, stays.
+/// </summary>
+internal static class ManagedGameRemoval
+{
+    internal sealed record Result(int Removed, int Preserved);
+
+    internal static Result Remove(string root)
+    {
+        root = InstalledPaths.Root(root);
+        LauncherUpdateProtocol.RequireNoGame(root);
+        using var lease = InstalledPaths.Lease(root);
+        var statePath = FullClientInstaller.StatePath(root);
+        if (!File.Exists(statePath)) throw new IOException("런처가 설치한 게임 기록이 없습니다.");
+        var state = JsonSerializer.Deserialize<ClientInstallState>(File.ReadAllText(statePath))
+                    ?? throw new IOException("게임 설치 기록을 읽지 못했습니다.");
+        int removed = 0, preserved = 0;
+        foreach (var (relative, entry) in state.Files.ToList())
+        {
+            var path = FullClientInstaller.Destination(root, relative);
+            if (!File.Exists(path)) { state.Files.Remove(relative); continue; }
+            if (PatchTransaction.IsProtected(relative)
+                || !LauncherUpdateProtocol.Hash(path).Equals(entry.Sha256, StringComparison.OrdinalIgnoreCase))
+            {
+                preserved++;
+                continue;
+            }
+            File.SetAttributes(path, FileAttributes.Normal);
+            File.Delete(path);
+            state.Files.Remove(relative);
+            removed++;
+            // Folders the removal leaves empty go too, up to the game folder.
+            for (var folder = Path.GetDirectoryName(path)!; folder.Length > root.Length && !Directory.EnumerateFileSystemEntries(folder).Any();
+                 folder = Path.GetDirectoryName(folder)!)
+                Directory.Delete(folder);
+        }
+        ResumableDownload.WriteJson(statePath, state);
+        return new Result(removed, preserved);
+    }
+}
