@@ -52,6 +52,27 @@ public sealed class FullClientInstallerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task FreshInstallIsPatchedFromTheInstallRecord()
+    {
+        Publish();
+        await new FullClientInstaller().InstallAsync(_site.Game, null, CancellationToken.None);
+        // Same size and write time, other bytes: only the install record vouches for this file.
+        var path = Path.Combine(_site.Game, "bin64", "game.bin");
+        var stamp = File.GetLastWriteTimeUtc(path);
+        File.WriteAllText(path, "GAME");
+        File.SetLastWriteTimeUtc(path, stamp);
+        _site.WriteManifest("3.1.0", _site.Publish("bin64/game.bin", Encoding.UTF8.GetBytes("game")),
+            _site.Publish("Data/a.pak", _data), _site.Publish("L10N/kor.txt", Encoding.UTF8.GetBytes("kor 3.1")));
+        var config = new LauncherConfig { PatchBaseUrl = _host + "/updates/", ClientRoot = _site.Game };
+
+        var result = await new PatchService().UpdateAsync(config, null, CancellationToken.None, refreshFiles: false);
+
+        Assert.Equal(new PatchResult(true, "3.1.0", 1), result);
+        Assert.Equal("kor 3.1", File.ReadAllText(Path.Combine(_site.Game, "L10N", "kor.txt")));
+        Assert.Equal("GAME", File.ReadAllText(path));
+    }
+
+    [Fact]
     public async Task InstallCancelledDuringTheDownloadResumes()
     {
         var package = Publish();
