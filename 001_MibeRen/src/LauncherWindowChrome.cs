@@ -8,6 +8,5 @@ internal static class LauncherWindowChrome
     internal static void Apply(Window window)
     {
         window.ShowInTaskbar = false;
-        window.ResizeMode = ResizeMode.NoResize;
     }
 }
