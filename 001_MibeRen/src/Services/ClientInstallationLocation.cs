@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace MibeRen.Services;
 
 internal static class ClientInstallationLocation
@@ -17,13 +15,7 @@ internal static class ClientInstallationLocation
         catch (Exception) { }
         try
         {
-            var pointer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "DorvoTix", "installation.json");
-            return File.Exists(pointer)
-                   && JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(pointer)) is { } legacy
-                   && legacy.TryGetValue("directory", out var directory) && Directory.Exists(directory)
-                ? directory
-                : null;
+            return LauncherMigration.LegacyPointer() is { } directory && Directory.Exists(directory) ? directory : null;
         }
         catch (Exception) { return null; }
     }

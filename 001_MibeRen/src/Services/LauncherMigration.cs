@@ -97,11 +97,18 @@ internal static class LauncherMigration
    if(HasGame(configured))return InstalledPaths.Root(configured);
   }
   if(HasGame(folder))return InstalledPaths.Root(folder);
-  var pointer=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"DorvoTix","installation.json");
-  if(includePinnedLocation&&File.Exists(pointer)&&JsonSerializer.Deserialize<Dictionary<string,string>>(CheckFile(pointer,8192))
-    is { } legacy&&legacy.TryGetValue("directory",out var location)&&HasGame(location))
+  if(includePinnedLocation&&LegacyPointer() is { } location&&HasGame(location))
    return InstalledPaths.Root(location);
   return null;
+ }
+ /// <summary>
+ /// The folder named by the older launcher's pointer file, or null.
+ /// </summary>
+ internal static string? LegacyPointer()
+ {
+  var pointer=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"DorvoTix","installation.json");
+  return File.Exists(pointer)&&JsonSerializer.Deserialize<Dictionary<string,string>>(CheckFile(pointer,8192))
+    is { } legacy&&legacy.TryGetValue("directory",out var location)?location:null;
  }
  /// <summary>
  /// A folder counts as a game only if it has the client files and an L10N directory.

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using MibeRen.Models;
 
 namespace MibeRen.Services;
@@ -16,10 +15,7 @@ internal static class ManagedGameRemoval
         root = InstalledPaths.Root(root);
         LauncherUpdateProtocol.RequireNoGame(root);
         using var lease = InstalledPaths.Lease(root);
-        var statePath = FullClientInstaller.StatePath(root);
-        if (!File.Exists(statePath)) throw new IOException("런처가 설치한 게임 기록이 없습니다.");
-        var state = JsonSerializer.Deserialize<ClientInstallState>(File.ReadAllText(statePath))
-                    ?? throw new IOException("게임 설치 기록을 읽지 못했습니다.");
+        var state = FullClientInstaller.ReadState(root) ?? throw new IOException("런처가 설치한 게임 기록이 없습니다.");
         int removed = 0, preserved = 0;
         foreach (var (relative, entry) in state.Files.ToList())
         {
@@ -40,7 +36,7 @@ internal static class ManagedGameRemoval
                  folder = Path.GetDirectoryName(folder)!)
                 Directory.Delete(folder);
         }
-        ResumableDownload.WriteJson(statePath, state);
+        ResumableDownload.WriteJson(FullClientInstaller.StatePath(root), state);
         return new Result(removed, preserved);
     }
 }

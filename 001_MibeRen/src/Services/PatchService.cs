@@ -20,12 +20,8 @@ public sealed class PatchService
                        ?? throw new InvalidDataException("패치 정보가 비어 있습니다.");
         foreach (var file in manifest.Files)
         {
-            FullClientInstaller.ValidateRelative(file.Path);
-            if (file.Size < 0 || file.Sha256.Length != 64 || !file.Sha256.All(Uri.IsHexDigit))
-                throw new InvalidDataException("패치 파일 정보가 올바르지 않습니다: " + file.Path);
-            // ResumableDownload compares the upper-case hex that Convert.ToHexString gives.
-            file.Sha256 = file.Sha256.ToUpperInvariant();
-            Source(config, file);
+            CheckEntry(file, "패치 파일 정보가 올바르지 않습니다: ");
+            Source(config.PatchBaseUrl, file);
         }
         return manifest;
     }
@@ -41,7 +37,7 @@ public sealed class PatchService
         var cache = new FileVerificationCache(root);
         try
         {
-            var installed = refreshFiles ? null : ReadInstallState(root);
+            var installed = refreshFiles ? null : FullClientInstaller.ReadState(root);
             var changed = new List<PatchFile>();
             for (var i = 0; i < files.Count; i++)
             {
@@ -68,7 +64,7 @@ public sealed class PatchService
                     var folder = Path.GetDirectoryName(staged)!;
                     Directory.CreateDirectory(folder);
                     var message = $"업데이트 받는 중 ({i + 1}/{changed.Count}) {file.Path}";
-                    await download.GetAsync(Source(config, file), staged, file, _ => { }, token, folder,
+                    await download.GetAsync(Source(config.PatchBaseUrl, file), staged, file, _ => { }, token, folder,
                         read => progress?.Report(new PatchProgress(message, done += read, total)));
                     // With a staging folder the download leaves its verified .part file in place.
                     File.Move(staged + ".part", staged, true);
@@ -120,14 +116,21 @@ public sealed class PatchService
         return await cache.MatchesAsync(path, file.Size, file.Sha256, token);
     }
 
-    private static ClientInstallState? ReadInstallState(string root)
+    /// <summary>
+    /// What the code asks of a manifest or package entry: a path inside the folder and a SHA-256 in
+    /// 64 hex digits. The hash is kept upper-case, as ResumableDownload compares it.
+    /// </summary>
+    internal static void CheckEntry(PatchFile file, string error)
     {
-        var path = FullClientInstaller.StatePath(root);
-        return File.Exists(path) ? JsonSerializer.Deserialize<ClientInstallState>(File.ReadAllText(path)) : null;
+        FullClientInstaller.ValidateRelative(file.Path);
+        if (file.Size < 0 || file.Sha256.Length != 64 || !file.Sha256.All(Uri.IsHexDigit))
+            throw new InvalidDataException(error + file.Path);
+        file.Sha256 = file.Sha256.ToUpperInvariant();
     }
 
-    private static Uri Source(LauncherConfig config, PatchFile file)
-        => LauncherUpdateProtocol.SourceUri(config.PatchBaseUrl, Release(file.Url ?? file.Path, file.Size, file.Sha256));
+    /// <summary>Where an entry downloads from: its own url, else its path, under the base.</summary>
+    internal static Uri Source(string baseUrl, PatchFile file)
+        => LauncherUpdateProtocol.SourceUri(baseUrl, Release(file.Url ?? file.Path, file.Size, file.Sha256));
 
     // SourceUri takes its address from a release record; only the Url matters to it.
     private static LauncherRelease Release(string url, long size, string sha256)
