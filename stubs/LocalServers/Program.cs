@@ -1,9 +1,10 @@
 // Stand-in for the launcher's outside servers, on 127.0.0.1 only.
-// Usage: dotnet run --project stubs/LocalServers -- --files <folder> [--urls http://127.0.0.1:5080]
+// Usage: dotnet run --project stubs/LocalServers -- --files <folder> [--reports <folder>] [--urls http://127.0.0.1:5080]
 using LocalServers;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://127.0.0.1:5080");
 var app = builder.Build();
 FileHost.Map(app, builder.Configuration["files"] ?? "files");
+ReportCollector.Map(app, builder.Configuration["reports"] ?? "reports");
 app.Run();

@@ -80,7 +80,7 @@ internal static class DiagnosticArchives
         if (!parent.Equals(Path.Combine(store.ClientRoot, "error"), StringComparison.OrdinalIgnoreCase)
             && !parent.Equals(StartupAttempt.FallbackRoot, StringComparison.OrdinalIgnoreCase))
             throw new IOException("Diagnostic archive is outside owned folders");
-        if (!Regex.IsMatch(Path.GetFileName(path), @"^Moon(?:LauncherDiag|StartupFailure)_[0-9_]+_[a-f0-9]{32}\.zip$"))
+        if (!Regex.IsMatch(Path.GetFileName(path), @"^(?:MibeRenDiag|MoonStartupFailure)_[0-9_]+_[a-f0-9]{32}\.zip$"))
             throw new IOException("Diagnostic archive name mismatch");
         using var source = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         if (source.Length <= 0 || source.Length > MaximumBytes) throw new IOException("Diagnostic archive exceeds 16 MiB");
@@ -156,7 +156,7 @@ internal static class DiagnosticArchives
         foreach (var folder in new[] { Path.Combine(store.ClientRoot, "error"), StartupAttempt.FallbackRoot })
         {
             if (!Directory.Exists(folder) || !DiagnosticFiles.IsPlain(folder)) continue;
-            foreach (var file in new DirectoryInfo(folder).EnumerateFiles("Moon*.zip")
+            foreach (var file in new DirectoryInfo(folder).EnumerateFiles("*.zip")
                 .Where(f => f.Name.StartsWith("MibeRenDiag_") || f.Name.StartsWith("MoonStartupFailure_"))
                 .OrderByDescending(f => f.LastWriteTimeUtc).Take(12))
                 try { Stage(store, file.FullName); }

@@ -21,6 +21,10 @@ public sealed class EarlyCrashCapture
     internal const string KeyPath=@"SOFTWARE\Microsoft\Windows\Windows Error Reporting\LocalDumps\aion.bin";
     internal const string DefaultFolder=@"%LOCALAPPDATA%\MibeRen\CrashDumps";
     private readonly string _root,_folder; private int _pid; private DateTime _created;
+    /// <summary>
+    /// "ready" once Bind has tied the capture to the started game, so its dump can be found.
+    /// </summary>
+    internal string Status{get;private set;}="configured";
     private readonly HashSet<string> _previous=new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Snapshots every dump already in the folder, so a leftover file whose name matches a later
@@ -104,7 +108,7 @@ public sealed class EarlyCrashCapture
     /// Call Bind right after the game starts. The UTC start time is what the dump's identity stream
     /// must match.
     /// </summary>
-    internal void Bind(Process process){_pid=process.Id;_created=process.StartTime.ToUniversalTime();SaveReadiness("configured_before_first_game_instruction");}
+    internal void Bind(Process process){_pid=process.Id;_created=process.StartTime.ToUniversalTime();SaveReadiness("configured_before_first_game_instruction");Status="ready";}
     /// <summary>
     /// Checks only the file name, not whether the dump is new or valid.
     /// </summary>
@@ -131,7 +135,7 @@ public sealed class EarlyCrashCapture
         // UTF-16 with a 4-byte byte-length prefix, so the length must be even. The full path must
         // equal root\bin64\aion.bin, ignoring case.
         if(expectedImage is not null){if(modules<0||moduleLen<4)throw new InvalidDataException("Dump image identity missing");stream.Position=modules;var c=r.ReadUInt32();if(c>4096||4ul+c*108>moduleLen)throw new InvalidDataException("Dump module list invalid");bool match=false;for(int i=0;i<c;i++){stream.Position=modules+4+i*108;ulong b=r.ReadUInt64();uint size=r.ReadUInt32();stream.Position=modules+4+i*108+20;uint nameRva=r.ReadUInt32();if((ulong)nameRva>(ulong)stream.Length-4)throw new InvalidDataException("Invalid module string");stream.Position=nameRva;uint n=r.ReadUInt32();if(n>65534||(n&1)!=0||(long)(nameRva+4ul)>stream.Length-n)throw new InvalidDataException("Invalid module name bounds");string name=Encoding.Unicode.GetString(r.ReadBytes((int)n));if(string.Equals(name,expectedImage,StringComparison.OrdinalIgnoreCase))match=true;if(address>=b&&address-b<size){module=Path.GetFileName(name);offsetText="0x"+(address-b).ToString("X");}}if(!match)throw new InvalidDataException("Dump executable does not match this installation");}
-        return new{valid=true,freshDumpForThisProcess=true,pid,processStartUtc=time,exceptionCode=code,exceptionAddress="0x"+fault.ToString("X8"),contextStreamBytes=ctxSize,nativeModule=module,nativeOffset=offsetText};
+        return new{valid=true,freshDumpForThisProcess=true,pid,processStartUtc=time,exceptionCode="0x"+code.ToString("X8"),exceptionAddress="0x"+fault.ToString("X8"),contextStreamBytes=ctxSize,faultModule=module,faultOffset=offsetText};
     }
     /// <summary>
     /// The readiness record is copied before the PID check, so an unbound run still leaves it in
@@ -150,7 +154,7 @@ public sealed class EarlyCrashCapture
                     // ends collection instead of being retried.
                     await using var source=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read,1048576,true);object evidence=Validate(source,_pid,_created,Path.Combine(_root,"bin64","aion.bin"));FaultDumpContext.Write(source,incident);source.Position=0;
                     var catalog=CrashReportStore.TryCreate(_root)??throw new IOException("Original dump catalog unavailable");var dump=await catalog.RegisterAsync(path,_pid,_created);
-                    File.WriteAllText(Path.Combine(incident,"native-fault.json"),JsonSerializer.Serialize(new{validatedFaultTimeEvidence=evidence,dumpId=dump.Id,dumpBytes=dump.Bytes,dumpSha256=dump.Sha256,originalDumpFileName=dump.FileName,immediateCapture=true,automaticAttach=false},Json));return dump;
+                    File.WriteAllText(Path.Combine(incident,"native-fault.json"),JsonSerializer.Serialize(new{evidence,dumpId=dump.Id,dumpBytes=dump.Bytes,dumpSha256=dump.Sha256,originalDumpFileName=dump.FileName,immediateCapture=true,automaticAttach=false},Json));return dump;
                 }
             }catch(Exception ex)when(ex is IOException or UnauthorizedAccessException){last=ex;}
             // I/O errors, such as the dump still being written, are retried every 250 ms for up to

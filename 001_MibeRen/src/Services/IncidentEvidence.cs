@@ -44,7 +44,7 @@ internal static class IncidentEvidence
         try
         {
             using var document = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "exception-evidence.json")));
-            if (document.RootElement.TryGetProperty("entries", out var entries) && entries.GetArrayLength() > 0)
+            if (document.RootElement.TryGetProperty("Records", out var entries) && entries.GetArrayLength() > 0)
                 exception = new { source = "native_exception_journal", latest = entries.EnumerateArray().Last().Clone(),
                     boundary = "First-chance exception. Exit-code match is evidence, not proof of the first corrupting write." };
             // A fault-time dump with "evidence" replaces the journal entry picked above.

@@ -422,7 +422,7 @@ public sealed class LauncherDiagnostics
         var initial = new AutomaticCrashReport(Guid.NewGuid().ToString("N"), detectedAt.ToString("O"),
             ClassifyIncident(reason, alive, code, directFailure), "",
             StartupCallEvidence.TimedOutModule(voluntaryDirect), "",
-            _clientVersion, typeof(LauncherDiagnostics).Assembly.GetName().Version?.ToString() ?? "", facts.ToArray());
+            _clientVersion, typeof(LauncherDiagnostics).Assembly.GetName().Version?.ToString() ?? "", facts.ToArray(), null);
         try { store?.Enqueue(initial); }
         catch (Exception ex) { Remember(new { @event = "automatic_report_queue_failed", kind = ex.GetType().Name }); }
         Status = "접속 상태 변화 감지 · error 폴더에 진단 저장 중";
