@@ -91,6 +91,23 @@ public sealed class OwnedProcessTests
 public sealed class StartupRecordTests
 {
     [Fact]
+    public async Task FailedLaunchKeepsARecordAndSaysWhere()
+    {
+        using var folder = new TestFolder();
+        string root = folder.Sub("game");
+        var service = new GameLaunchService();
+
+        var result = await service.LaunchAsync(new LauncherConfig { ClientRoot = root, ServerHost = "127.0.0.1" }, "64");
+
+        Assert.False(result.Success);
+        string? record = service.LatestEvidence(root);
+        Assert.NotNull(record);
+        Assert.EndsWith("이번 실행 기록: " + record, result.Message);
+        Assert.Equal(Path.Combine(root, "error"), Path.GetDirectoryName(record));
+        Assert.False(service.HasOwnedGame);
+    }
+
+    [Fact]
     public void FailureZipIsAcceptedByTheArchivesAndFoundAsLatestEvidence()
     {
         using var folder = new TestFolder();

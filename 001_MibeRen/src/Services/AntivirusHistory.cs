@@ -42,7 +42,7 @@ internal static class AntivirusHistory
                         matched++;
                         var parent = new AutomaticCrashReport(root.GetProperty("parentReportId").GetString()!,
                             occurred.ToString("O"), "patch_failure", "", "", "", "",
-                            typeof(AntivirusHistory).Assembly.GetName().Version?.ToString() ?? "", [], null);
+                            typeof(AntivirusHistory).Assembly.GetName().Version?.ToString() ?? "", [], null!);
                         AntivirusDiagnostics.Persist(store, parent, context, snapshot, historical: true);
                     }
                     catch (Exception error) when (error is not OperationCanceledException)
