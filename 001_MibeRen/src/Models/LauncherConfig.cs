@@ -14,6 +14,7 @@ public sealed class LauncherConfig
     public string ErrorReportEndpoint { get; set; } = DefaultErrorReportEndpoint;
     public const string DefaultErrorReportEndpoint = "https://reports.example/crash-reports/";
     public bool AutomaticErrorReports { get; set; } = true;
+    public string PromoBaseUrl { get; set; } = "https://promo.example/promo/";
 
     public bool BackgroundMotion { get; set; } = true;
     public string ClientRoot { get; set; } = "";
