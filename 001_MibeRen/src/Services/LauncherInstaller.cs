@@ -279,11 +279,19 @@ public sealed class LauncherInstaller
         var worker=Path.Combine(jobRoot,"remove.exe");
         using(var input=typeof(LauncherInstaller).Assembly.GetManifestResourceStream("MibeRen.RemoveWorker") ?? throw new IOException("제거 도우미가 없습니다."))
         using(var output=new FileStream(worker,FileMode.CreateNew,FileAccess.Write,FileShare.None)) { input.CopyTo(output); output.Flush(true); }
-        // The parent's start time goes with its id because process ids can be reused.
-        var job=new {Id=id,Root=root,StateRoot=InstalledPaths.StateRoot,ParentId=parent.Id,ParentStart=parent.StartTime.ToUniversalTime().Ticks,Hash=LauncherUpdateProtocol.Hash(FullClientInstaller.Destination(root,LedgerName)),GameRoot=InstalledPaths.Load()?.GameRoot};
-        var jobPath=Path.Combine(jobRoot,"job.json"); ResumableDownload.WriteJson(jobPath,job);
+        var jobPath=WriteRemovalJob(jobRoot,root,id,parent);
         var psi=new ProcessStartInfo(worker){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden}; psi.ArgumentList.Add(jobPath);
         return (jobRoot,Process.Start(psi) ?? throw new IOException("제거 도우미를 시작하지 못했습니다."));
+    }
+    /// <summary>
+    /// The worker's job.json, under the exact names of RemoveWorker's Job contract.
+    /// </summary>
+    internal static string WriteRemovalJob(string jobRoot,string root,string id,Process parent)
+    {
+        // The parent's start time goes with its id because process ids can be reused.
+        var job=new {Product=id,AppRoot=root,StateRoot=InstalledPaths.StateRoot,ParentPid=parent.Id,ParentStartTicks=parent.StartTime.ToUniversalTime().Ticks,LedgerHash=LauncherUpdateProtocol.Hash(FullClientInstaller.Destination(root,LedgerName)),GameRoot=InstalledPaths.Load()?.GameRoot};
+        var jobPath=Path.Combine(jobRoot,"job.json"); ResumableDownload.WriteJson(jobPath,job);
+        return jobPath;
     }
     static IEnumerable<string> ShortcutPaths()=>[Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"DorvoTix.lnk"),Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),"DorvoTix.lnk")];
     internal static IReadOnlyList<string> CreateShortcuts(string root,IEnumerable<string>? requestedPaths=null)

@@ -37,7 +37,7 @@ public static class LauncherUpdateProtocol
             throw new InvalidDataException("런처 업데이트 서명 크기가 올바르지 않습니다.");
         var raw = Convert.FromBase64String(signed.Payload);
         using var verifier = ECDsa.Create();
-        verifier.ImportSubjectPublicKeyInfo(Convert.FromBase64String("MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAElzrczo6GiTjiGmNZgxWxe46mOEfT0va/JEao6WQQkunmBvsGWLXZ4Oovs81ab24mAZvkzODAH4hEk5OJfVP21g=="), out _);
+        verifier.ImportSubjectPublicKeyInfo(Convert.FromBase64String(LauncherReleaseKey.PublicKey), out _);
         if (!verifier.VerifyData(raw, Convert.FromBase64String(signed.Signature), HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence))
             throw new InvalidDataException("런처 업데이트 전자서명을 확인하지 못했습니다. 기존 런처를 유지합니다.");
         // The JSON is parsed only after the signature over its raw bytes has been verified.
