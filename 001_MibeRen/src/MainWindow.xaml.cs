@@ -492,7 +492,7 @@ public partial class MainWindow : Window
                     if (!_closing && completion is not null &&
                         UpdateNoticeService.ShouldShowCompletion(previousVersion, result.Version))
                     {
-                        new NoticeWindow(completion, completion: true) { Owner = this }.ShowDialog();
+                        new NoticeWindow(completion, completed: true) { Owner = this }.ShowDialog();
                     }
                 }
             }

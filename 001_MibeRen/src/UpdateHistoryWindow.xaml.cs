@@ -97,7 +97,7 @@ public partial class UpdateHistoryWindow : Window
     {
         if (sender is FrameworkElement { Tag: LauncherFeedItem item })
         {
-            new NoticeWindow(item, showNotHereAgain: false) { Owner = this }.ShowDialog();
+            new NoticeWindow(item) { Owner = this }.ShowDialog();
         }
     }
 
