@@ -15,13 +15,6 @@ public static class FileHost
         });
 
     /// <summary>Starts the file host on a free loopback port; the base address is in the returned app's Urls.</summary>
-    public static async Task<WebApplication> StartAsync(string folder)
-    {
-        var builder = WebApplication.CreateBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
-        var app = builder.Build();
-        Map(app, folder);
-        await app.StartAsync();
-        return app;
-    }
+    public static Task<WebApplication> StartAsync(string folder) =>
+        Loopback.StartAsync(app => Map(app, folder));
 }

@@ -45,15 +45,8 @@ public sealed class PromoBackend
     }
 
     /// <summary>Starts the backend on a free loopback port; its base address is Urls + /promo/.</summary>
-    public static async Task<WebApplication> StartAsync(PromoSettings settings)
-    {
-        var builder = WebApplication.CreateBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
-        var app = builder.Build();
-        Map(app, settings);
-        await app.StartAsync();
-        return app;
-    }
+    public static Task<WebApplication> StartAsync(PromoSettings settings) =>
+        Loopback.StartAsync(app => Map(app, settings));
 
     private static IResult Refuse(string code, string message, IEnumerable<Link>? links = null) =>
         Results.Json(new { ok = false, code, state = "", message, links = links ?? [] });

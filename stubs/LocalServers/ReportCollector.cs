@@ -58,15 +58,8 @@ public sealed class ReportCollector
     }
 
     /// <summary>Starts the collector on a free loopback port; its endpoint is Urls + /crash-reports/.</summary>
-    public static async Task<WebApplication> StartAsync(string folder)
-    {
-        var builder = WebApplication.CreateBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
-        var app = builder.Build();
-        Map(app, folder);
-        await app.StartAsync();
-        return app;
-    }
+    public static Task<WebApplication> StartAsync(string folder) =>
+        Loopback.StartAsync(app => Map(app, folder));
 
     /// <summary>The device id, once its secret matches the one it enrolled with; a report may enrol.</summary>
     private string? Device(HttpRequest http, bool enrol = false)
