@@ -25,14 +25,9 @@ internal sealed class SocketConnectionObserver(string session, int pid, string s
     {
         try
         {
-            string path = Path.Combine(session, "socket-journal.bin");
-            if (!File.Exists(path)) return new(utcNow, false, "unavailable: journal_not_present");
-            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            if (stream.Length != SocketHistory.HeaderBytes + SocketHistory.Capacity * SocketHistory.RecordBytes)
-                return new(utcNow, false, "unavailable: journal_length_mismatch");
-            var data = new byte[stream.Length]; var again = new byte[stream.Length];
-            stream.ReadExactly(data); stream.Position = 0; stream.ReadExactly(again);
-            var evidence = SocketHistory.Decode(data, again, pid, []);
+            if (!File.Exists(Path.Combine(session, "socket-journal.bin")))
+                return new(utcNow, false, "unavailable: journal_not_present");
+            var evidence = SocketHistory.Read(session, pid, []);
             if (!evidence.Ready) return new(utcNow, false, "unavailable: " + evidence.State);
             var events = evidence.Events.Where(e => e.Remote == server && e.RemotePort == port).ToList();
             var outcomes = events.Where(e => e.Outcome is not ("call_started" or "overlapped_pending" or "not_ready")
@@ -43,7 +38,7 @@ internal sealed class SocketConnectionObserver(string session, int pid, string s
             bool open = last is not null && !Ended.Contains(last) && utcNow - outcomes[^1].At <= Recent;
             return new(utcNow, true, "ready", open, last, lastSend, lastReceive);
         }
-        catch (Exception error) { return new(utcNow, false, "unavailable: " + error.GetType().Name); }
+        catch (Exception error) { return new(utcNow, false, "unavailable: " + error.Message); }
     }
 }
 

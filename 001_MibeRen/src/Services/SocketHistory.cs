@@ -34,15 +34,7 @@ internal static class SocketHistory
     {
         try
         {
-            using var stream = new FileStream(Path.Combine(session, "socket-journal.bin"), FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
-            // The expected length is 64 + 2048 × 200 = 409,664 bytes; any other size is rejected
-            // before reading.
-            if (stream.Length != HeaderBytes + Capacity * RecordBytes) throw new InvalidDataException("Socket journal length mismatch");
-            var data = new byte[stream.Length]; var again = new byte[stream.Length];
-            // The second read lets Decode drop any record that changed between the two copies, so
-            // a slot rewritten mid-read is never reported half-written.
-            stream.ReadExactly(data); stream.Position = 0; stream.ReadExactly(again);
-            var evidence = Decode(data, again, pid, ReadModules(session));
+            var evidence = Read(session, pid, ReadModules(session));
             File.WriteAllText(Path.Combine(destination, "socket-history.json"), JsonSerializer.Serialize(evidence, new JsonSerializerOptions { WriteIndented = true }));
             return new { evidence.Ready, evidence.Events.Count, evidence.State, evidence.Hooks, evidence.Dropped };
         }
@@ -54,6 +46,22 @@ internal static class SocketHistory
             File.WriteAllText(Path.Combine(destination, "socket-history.json"), JsonSerializer.Serialize(unavailable));
             return unavailable;
         }
+    }
+
+    /// <summary>
+    /// Reads the session's journal twice and decodes it. Throws when it is missing or malformed.
+    /// </summary>
+    internal static Evidence Read(string session, int pid, IEnumerable<Module> modules)
+    {
+        using var stream = new FileStream(Path.Combine(session, "socket-journal.bin"), FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
+        // The expected length is 64 + 2048 × 200 = 409,664 bytes; any other size is rejected
+        // before reading.
+        if (stream.Length != HeaderBytes + Capacity * RecordBytes) throw new InvalidDataException("Socket journal length mismatch");
+        var data = new byte[stream.Length]; var again = new byte[stream.Length];
+        // The second read lets Decode drop any record that changed between the two copies, so
+        // a slot rewritten mid-read is never reported half-written.
+        stream.ReadExactly(data); stream.Position = 0; stream.ReadExactly(again);
+        return Decode(data, again, pid, modules);
     }
 
     internal static List<Module> ReadModules(string session)
