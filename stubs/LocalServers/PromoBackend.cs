@@ -56,6 +56,7 @@ public sealed class PromoBackend
         if (!_settings.Open) return Refuse("CLOSED", _settings.Message.Length > 0 ? _settings.Message : "지금은 신청을 받지 않습니다.");
         string name = form["name"].ToString().Trim();
         var seen = new HashSet<string>();
+        bool duplicate = false;
         var links = new List<Link>();
         for (int slot = 1; slot <= 3; slot++)
         {
@@ -70,6 +71,7 @@ public sealed class PromoBackend
                 if (!seen.Add(post) || _posts.Contains(post))
                 {
                     links.Add(new(slot, false, "이미 등록된 글입니다."));
+                    duplicate = true;
                     continue;
                 }
             var number = Regex.Match(uri.PathAndQuery, @"(\d+)(?!.*\d)");
@@ -79,7 +81,7 @@ public sealed class PromoBackend
         }
         if (name.Length == 0) return Refuse("BAD_NAME", "캐릭터 이름을 넣어 주세요.", links);
         if (links.Any(link => !link.Ok))
-            return Refuse(links.Any(link => link.Message.StartsWith("이미")) ? "DUPLICATE_POST" : "BAD_LINK",
+            return Refuse(duplicate ? "DUPLICATE_POST" : "BAD_LINK",
                 "확인하지 못한 주소가 있습니다.", links);
         var day = DateOnly.FromDateTime(DateTime.Now.AddHours(-_settings.ResetHour));
         lock (_gate)
