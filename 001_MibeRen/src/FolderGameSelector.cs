@@ -5,7 +5,7 @@ using Microsoft.Win32;
 
 namespace MibeRen;
 
-/// <summary>Picks an existing game folder by hand and connects it, as InstallWindow does.</summary>
+/// <summary>Picks a game folder by hand and connects it: an existing game, or the place of a new install.</summary>
 internal static class FolderGameSelector
 {
     internal static string? Choose(Window owner)
@@ -18,10 +18,9 @@ internal static class FolderGameSelector
     {
         try
         {
-            if (!FullClientInstaller.IsInstalled(path))
-                throw new IOException("설치가 완료된 게임 폴더를 선택해 주세요. bin64와 Data 폴더가 있어야 합니다.");
             InstalledPaths.ValidateGameRoot(path);
-            InstalledPaths.Connect(path, managed: false);
+            // A finished install is adopted; any other folder becomes the place of a new install.
+            InstalledPaths.Connect(path, managed: !FullClientInstaller.IsInstalled(path));
             config.ClientRoot = path;
             return true;
         }

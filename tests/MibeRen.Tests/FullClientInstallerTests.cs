@@ -107,7 +107,7 @@ public sealed class FullClientInstallerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task RemovalTakesInstalledFilesAndKeepsChangedAndProtectedOnes()
+    public async Task RemovalTakesInstalledFilesAndKeepsChangedAndProtectedOnesThenInstallsAgain()
     {
         Publish();
         var installer = new FullClientInstaller();
@@ -122,5 +122,11 @@ public sealed class FullClientInstallerTests : IAsyncLifetime
         Assert.False(Directory.Exists(Path.Combine(_site.Game, "bin64")));
         Assert.Equal("changed by the player", File.ReadAllText(Path.Combine(_site.Game, "L10N", "kor.txt")));
         Assert.Equal("defaults", File.ReadAllText(Path.Combine(_site.Game, "system.cfg")));
+        Assert.False(FullClientInstaller.IsInstalled(_site.Game));
+
+        await installer.InstallAsync(_site.Game, null, CancellationToken.None);
+
+        Assert.Equal(_data, File.ReadAllBytes(Path.Combine(_site.Game, "Data", "a.pak")));
+        Assert.Equal("game", File.ReadAllText(Path.Combine(_site.Game, "bin64", "game.bin")));
     }
 }

@@ -36,6 +36,9 @@ internal static class ManagedGameRemoval
                  folder = Path.GetDirectoryName(folder)!)
                 Directory.Delete(folder);
         }
+        // The folder is left as an install not yet extracted, so a later install downloads and
+        // extracts again; the record of the preserved files stays.
+        state.Extracted = state.Completed = false;
         ResumableDownload.WriteJson(FullClientInstaller.StatePath(root), state);
         return new Result(removed, preserved);
     }
