@@ -322,9 +322,7 @@ internal static class LauncherMigration
    {
     var old=LauncherUpdateProtocol.ReadJob(oldUpdateJob,true);
     LauncherUpdateProtocol.VerifyFile(source,old.Release);
-    var startedAck=Path.Combine(old.Directory,"started.json");
-    LauncherUpdateProtocol.WriteNew(startedAck,JsonSerializer.Serialize(new
-    {current.Id,Ticks=current.StartTime.ToUniversalTime().Ticks}));
+    LauncherUpdateWorker.Acknowledge(old.Directory,current);
     var supportStart=Stopwatch.StartNew();
     // Gives the older updater up to 10 seconds to write result.json. A timeout does not fail the
     // migration.
