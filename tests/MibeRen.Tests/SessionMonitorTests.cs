@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using System.Text.Json;
 using MibeRen.Services;
 
 namespace MibeRen.Tests;
@@ -107,5 +108,28 @@ public sealed class SessionMonitorTests
         Assert.Equal(["native_quit", "native_error_quit"], seen);
         guard.Drain();
         Assert.Equal(2, seen.Count);
+    }
+
+    [Fact]
+    public void FaultJournalExportSkipsOnlyASlotWithBrokenMemorySamples()
+    {
+        using var folder = new TestFolder();
+        string session = folder.Sub("session"), incident = folder.Sub("incident");
+        using var game = System.Diagnostics.Process.GetCurrentProcess();
+        // A version 2 journal: a 64-byte header, then 64 records of 24104 bytes.
+        var data = new byte[64 + 64 * 24104];
+        void U32(int at, uint value) => BitConverter.TryWriteBytes(data.AsSpan(at), value);
+        Encoding.ASCII.GetBytes("MOONFX02").CopyTo(data, 0);
+        U32(8, 2); U32(12, 64); U32(16, (uint)game.Id); U32(20, 24104); U32(24, 64); U32(28, 1);
+        U32(64 + 4, 1); U32(64 + 8, 0xC0000005);
+        // The second slot claims 19 memory samples, one more than its area holds.
+        U32(64 + 24104 + 4, 2); U32(64 + 24104 + 4368, 19);
+        File.WriteAllBytes(Path.Combine(session, "exception-journal.bin"), data);
+
+        new ClientFaultRecorder(game, session, "64").Export(incident, null);
+
+        var evidence = JsonDocument.Parse(File.ReadAllText(Path.Combine(incident, "exception-evidence.json"))).RootElement;
+        Assert.True(evidence.GetProperty("CopiedFromKernel").GetBoolean());
+        Assert.Equal("0xC0000005", Assert.Single(evidence.GetProperty("Records").EnumerateArray()).GetProperty("Code").GetString());
     }
 }

@@ -166,6 +166,8 @@ internal sealed class ClientFaultRecorder(Process game, string session, string a
                 // end at 24112 + 32 × 8 = 24368, the version 3 record size.
                 uint trusted = version == 3 ? u(24104) : 0;
                 if (trusted > 32) continue;
+                // A slot whose memory samples fail their checks is skipped like any other bad slot.
+                object[] memory; try { memory = DecodeMemory(bytes, o, version); } catch (InvalidDataException) { continue; }
                 records.Add(new
                 {
                     Sequence = stamp,
@@ -187,7 +189,7 @@ internal sealed class ClientFaultRecorder(Process game, string session, string a
                     StackHex = Convert.ToHexString(bytes, o + 4304, (int)stackCount),
                     Backtrace = Enumerable.Range(0, (int)trusted).Select(trace).ToArray(),
                     BacktraceNote = "OS backtrace from exception observer; fault address and CONTEXT are recorded separately. Not a substituted fault-context unwind.",
-                    Memory = DecodeMemory(bytes, o, version),
+                    Memory = memory,
                     GroundTruth = false,
                     MatchesExitCode = exitCode.HasValue && exitCode.Value == (int)u(8),
                     Suppressed = false
