@@ -151,4 +151,25 @@ public sealed class ErrorReportTests
         Assert.True(File.Exists(Path.Combine(liveSession, "recent.json")));
         Assert.True(File.Exists(Path.Combine(error, "MoonClientLauncher.log")));
     }
+
+    [Fact]
+    public void ValidatedDumpNamesTheExceptionCodeAndAddress()
+    {
+        var created = new DateTime(2026, 12, 14, 4, 0, 0, DateTimeKind.Utc);
+        // A header, two directory entries, the exception stream (thread id, code, address and the
+        // context's place), the misc info stream with pid and start time, and a 64-byte context.
+        var dump = new byte[312];
+        void U32(int at, uint value) => BitConverter.TryWriteBytes(dump.AsSpan(at), value);
+        U32(0, 0x504D444D); U32(8, 2); U32(12, 32);
+        U32(32, 6); U32(36, 168); U32(40, 56);
+        U32(44, 15); U32(48, 24); U32(52, 224);
+        U32(56, 4321); U32(64, 0xC0000005); BitConverter.TryWriteBytes(dump.AsSpan(80), 0x140001000UL);
+        U32(216, 64); U32(220, 248);
+        U32(224, 24); U32(228, 3); U32(232, 100); U32(236, (uint)new DateTimeOffset(created).ToUnixTimeSeconds());
+
+        var evidence = JsonSerializer.SerializeToElement(EarlyCrashCapture.Validate(new MemoryStream(dump), 100, created));
+
+        Assert.Equal("0xC0000005", evidence.GetProperty("exceptionCode").GetString());
+        Assert.Equal("0x140001000", evidence.GetProperty("exceptionAddress").GetString());
+    }
 }

@@ -127,7 +127,7 @@ public sealed class EarlyCrashCapture
         // Both low flag bits must be set for the PID and time to be present. Times are whole Unix
         // seconds, so ±1 s absorbs truncation.
         stream.Position=identity;var idSize=r.ReadUInt32();var flags=r.ReadUInt32();var idPid=r.ReadUInt32();var time=r.ReadUInt32();var expected=new DateTimeOffset(created.ToUniversalTime()).ToUnixTimeSeconds();if(idSize<24||(flags&3)!=3||(long)idPid!=pid||Math.Abs(time-expected)>1)throw new InvalidDataException("Dump PID/start does not match this game");
-        stream.Position=exception;var code=r.ReadUInt32();r.ReadUInt32();var fault=r.ReadUInt32();stream.Position=exception+24;ulong address=r.ReadUInt64();string module="",offsetText="";
+        stream.Position=exception+8;var code=r.ReadUInt32();stream.Position=exception+24;ulong address=r.ReadUInt64();string module="",offsetText="";
         // The context location follows the exception record at offset 160. It holds the size, then
         // the RVA.
         stream.Position=exception+160;var ctxSize=r.ReadUInt32();var ctxRva=r.ReadUInt32();if(ctxSize<64||(long)ctxRva>stream.Length-ctxSize)throw new InvalidDataException("Native exception context missing");
@@ -135,7 +135,7 @@ public sealed class EarlyCrashCapture
         // UTF-16 with a 4-byte byte-length prefix, so the length must be even. The full path must
         // equal root\bin64\aion.bin, ignoring case.
         if(expectedImage is not null){if(modules<0||moduleLen<4)throw new InvalidDataException("Dump image identity missing");stream.Position=modules;var c=r.ReadUInt32();if(c>4096||4ul+c*108>moduleLen)throw new InvalidDataException("Dump module list invalid");bool match=false;for(int i=0;i<c;i++){stream.Position=modules+4+i*108;ulong b=r.ReadUInt64();uint size=r.ReadUInt32();stream.Position=modules+4+i*108+20;uint nameRva=r.ReadUInt32();if((ulong)nameRva>(ulong)stream.Length-4)throw new InvalidDataException("Invalid module string");stream.Position=nameRva;uint n=r.ReadUInt32();if(n>65534||(n&1)!=0||(long)(nameRva+4ul)>stream.Length-n)throw new InvalidDataException("Invalid module name bounds");string name=Encoding.Unicode.GetString(r.ReadBytes((int)n));if(string.Equals(name,expectedImage,StringComparison.OrdinalIgnoreCase))match=true;if(address>=b&&address-b<size){module=Path.GetFileName(name);offsetText="0x"+(address-b).ToString("X");}}if(!match)throw new InvalidDataException("Dump executable does not match this installation");}
-        return new{valid=true,freshDumpForThisProcess=true,pid,processStartUtc=time,exceptionCode="0x"+code.ToString("X8"),exceptionAddress="0x"+fault.ToString("X8"),contextStreamBytes=ctxSize,faultModule=module,faultOffset=offsetText};
+        return new{valid=true,freshDumpForThisProcess=true,pid,processStartUtc=time,exceptionCode="0x"+code.ToString("X8"),exceptionAddress="0x"+address.ToString("X"),contextStreamBytes=ctxSize,faultModule=module,faultOffset=offsetText};
     }
     /// <summary>
     /// The readiness record is copied before the PID check, so an unbound run still leaves it in
