@@ -29,6 +29,8 @@ public sealed class ConfigServiceTests : IDisposable
         foreach (var name in new[] { "bin64", "Data", "L10N" }) Directory.CreateDirectory(Path.Combine(game, name));
         var service = new ConfigService();
         service.Save(new LauncherConfig { ClientRoot = _folder.Sub("elsewhere") });
+        // A stored connection that no longer reads is replaced by the new one.
+        File.WriteAllText(Path.Combine(InstalledPaths.StateRoot, "installation-v2.json"), "{}");
 
         InstalledPaths.Connect(game, managed: false);
 

@@ -283,8 +283,10 @@ public static class InstalledPaths
             throw new IOException("bin64, Data, L10N이 있는 게임 폴더를 선택해 주세요.");
 
         // Reconnecting the same root (ignoring case) keeps its ID and origin. Any other root gets
-        // a new ID.
-        var current = Load();
+        // a new ID, and so does a stored record that no longer loads, which this one replaces.
+        InstallationProfile? current;
+        try { current = Load(); }
+        catch { current = null; }
         var profile = new InstallationProfile(
             2, current?.GameRoot.Equals(path, StringComparison.OrdinalIgnoreCase) == true
                 ? current.InstallationId
