@@ -78,6 +78,12 @@ public sealed class PatchServiceTests : IAsyncLifetime
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => service.UpdateAsync(_config,
             new SyncProgress<PatchProgress>(p => { if (p.Message.StartsWith("업데이트 받는 중")) pause.Cancel(); }), pause.Token));
         Assert.False(File.Exists(_site.Installed("Data/big.pak")));
+        // The host answering an error keeps what was received for the next resume.
+        var served = Path.Combine(_site.Served, "updates", "Data", "big.pak");
+        File.Move(served, served + ".away");
+        var error = await Assert.ThrowsAsync<HttpRequestException>(() => service.UpdateAsync(_config, null, CancellationToken.None));
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, error.StatusCode);
+        File.Move(served + ".away", served);
 
         long received = 0;
         var result = await service.UpdateAsync(_config,

@@ -36,6 +36,8 @@ public sealed class ResumableDownload(HttpClient http)
             if (offset > 0) request.Headers.Range = new RangeHeaderValue(offset, null);
             using var release = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken); release.CancelAfter(TimeSpan.FromSeconds(30));
             using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, release.Token);
+            // An error answer fails here, before the partial file is opened, so it stays for the next resume.
+            response.EnsureSuccessStatusCode();
             // A server that ignores the range sends the whole body, so the partial file is
             // overwritten from the start.
             if (offset > 0 && response.StatusCode != System.Net.HttpStatusCode.PartialContent) offset = 0;
