@@ -107,4 +107,37 @@ public sealed class LauncherUpdateTests
         Assert.Equal(self.StartTime.ToUniversalTime().Ticks, Member("ParentStartTicks"));
         Assert.Equal(LauncherUpdateProtocol.Hash(Path.Combine(app, "launcher-owned-files.json")), Member("LedgerHash"));
     }
+
+    [Fact]
+    public void InstallThatStoppedHalfwayCanBeTriedAgain()
+    {
+        using var folder = new TestFolder();
+        const string qa = "DorvoTix.Launcher.QA20261025";
+        string root = folder.Sub("launcher"), source = Path.Combine(folder.Sub("release"), "MibeRen.exe");
+        File.WriteAllText(source, "next launcher");
+        // An earlier install, cut off after the new ledger was written and before its journal was committed.
+        List<LauncherInstaller.OwnedFile> before = [], after = [];
+        foreach (var name in new[] { "MibeRen.exe", "Assets/Installed/background.mp4", "launcher-feed.json" })
+        {
+            string path = FullClientInstaller.Destination(root, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path + ".setup-previous", "old " + name);
+            File.WriteAllText(path, "new " + name);
+            before.Add(new(name, LauncherUpdateProtocol.Hash(path + ".setup-previous")));
+            after.Add(new(name, LauncherUpdateProtocol.Hash(path)));
+        }
+        ResumableDownload.WriteJson(Path.Combine(root, "launcher-owned-files.json"), new LauncherInstaller.Ledger(1, qa, root, after));
+        ResumableDownload.WriteJson(Path.Combine(root, ".launcher-setup-journal.json"), new LauncherInstaller.InstallIntent(1, qa, root, before, after, 2));
+
+        // Off Windows the next install stops at the uninstall entry and rolls back once more.
+        Record.Exception(() => LauncherInstaller.Install(source, root, qa, shortcuts: false));
+
+        Assert.True(LauncherInstaller.IsOwnedInstallation(root, qa));
+
+        // A fresh install that was rolled back leaves only empty folders, and may be tried again.
+        string fresh = folder.Sub("fresh");
+        Record.Exception(() => LauncherInstaller.Install(source, fresh, qa, shortcuts: false));
+        var again = Record.Exception(() => LauncherInstaller.Install(source, fresh, qa, shortcuts: false));
+        Assert.False(again is IOException, again?.Message);
+    }
 }

@@ -132,9 +132,9 @@ public sealed class LauncherInstaller
         // Recovery runs first, so the ledger read next reflects a finished or rolled-back state.
         RecoverInstall(root,id);
         var before=Read(root,id);
-        // A fresh install needs an empty or missing folder. Only the setup lock file left by an
-        // earlier run is tolerated.
-        if(before==null && Directory.Exists(root) && Directory.EnumerateFileSystemEntries(root).Any(p=>Path.GetFileName(p)!=".launcher-install.lock")) throw new IOException("런처 새 설치에는 빈 폴더를 사용해 주세요.");
+        // A fresh install needs an empty or missing folder. Only the setup lock file and the empty
+        // folders left by an earlier run that was rolled back are tolerated.
+        if(before==null && Directory.Exists(root) && Directory.EnumerateFileSystemEntries(root).Any(p=>Path.GetFileName(p)!=".launcher-install.lock" && !(Directory.Exists(p) && !Directory.EnumerateFiles(p,"*",SearchOption.AllDirectories).Any()))) throw new IOException("런처 새 설치에는 빈 폴더를 사용해 주세요.");
         // Missing owned files are allowed. An owned file whose hash changed stops the install
         // before anything is written.
         if(before!=null) foreach(var file in before.Files) { var path=FullClientInstaller.Destination(root,file.Path); if(File.Exists(path) && LauncherUpdateProtocol.Hash(path)!=file.Sha256) throw new IOException("기존 런처 파일이 변경되어 설치를 중단했습니다: "+file.Path); }
@@ -142,7 +142,7 @@ public sealed class LauncherInstaller
         // The lock file is held with FileShare.None for the whole install, so a second installer
         // on the same folder fails to open it.
         using var setupLock=new FileStream(FullClientInstaller.Destination(root,".launcher-install.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
-        var staged=new Dictionary<string,string>(); var previous=new Dictionary<string,string>(); var movedFiles=new List<string>(); InstallIntent journal;
+        var staged=new Dictionary<string,string>(); var previous=new Dictionary<string,string>(); var movedFiles=new List<string>(); InstallIntent journal; bool restoring=false; string? registeredOver=null;
         try
         {
             foreach(var name in PayloadNames)
@@ -171,7 +171,7 @@ public sealed class LauncherInstaller
             }
             var ledger=new Ledger(1,id,root,PayloadNames.Select(n=>new OwnedFile(n,LauncherUpdateProtocol.Hash(FullClientInstaller.Destination(root,n)))).ToList());
             ResumableDownload.WriteJson(FullClientInstaller.Destination(root,LedgerName),ledger);
-            using var key=Registry.CurrentUser.CreateSubKey(Key(id)); key.SetValue("DisplayName",id==ProductId?"DorvoTix Launcher":"DorvoTix Launcher QA"); key.SetValue("DisplayVersion",typeof(LauncherInstaller).Assembly.GetName().Version!.ToString()); key.SetValue("Publisher","DorvoTix"); key.SetValue("InstallLocation",root); key.SetValue("DisplayIcon",Path.Combine(root,"MibeRen.exe")); key.SetValue("UninstallString","\""+Path.Combine(root,"MibeRen.exe")+"\" --uninstall-launcher"); key.SetValue("NoModify",1,RegistryValueKind.DWord); key.SetValue("NoRepair",1,RegistryValueKind.DWord);
+            using var key=Registry.CurrentUser.CreateSubKey(Key(id)); registeredOver=key.GetValue("DisplayVersion") as string??""; key.SetValue("DisplayName",id==ProductId?"DorvoTix Launcher":"DorvoTix Launcher QA"); key.SetValue("DisplayVersion",typeof(LauncherInstaller).Assembly.GetName().Version!.ToString()); key.SetValue("Publisher","DorvoTix"); key.SetValue("InstallLocation",root); key.SetValue("DisplayIcon",Path.Combine(root,"MibeRen.exe")); key.SetValue("UninstallString","\""+Path.Combine(root,"MibeRen.exe")+"\" --uninstall-launcher"); key.SetValue("NoModify",1,RegistryValueKind.DWord); key.SetValue("NoRepair",1,RegistryValueKind.DWord);
             if(shortcuts) CreateShortcuts(root,shortcutPaths);
             // Committed is set only after files, ledger, registry and shortcuts are done. If the
             // process dies before the journal is deleted, recovery skips rollback and only cleans
@@ -182,16 +182,30 @@ public sealed class LauncherInstaller
         {
             // This runs before the finally block, while the .setup-previous copies still exist.
             // Backups are restored in reverse order, and files with no predecessor are deleted.
+            restoring=true;
             foreach(var name in movedFiles.AsEnumerable().Reverse()) { var final=FullClientInstaller.Destination(root,name); if(previous.TryGetValue(name,out var old)) File.Move(old,final,true); else File.Delete(final); }
             var ledgerPath=FullClientInstaller.Destination(root,LedgerName);
             // The ledger is put back to match the restored files, or removed on a fresh install.
             if(before!=null) ResumableDownload.WriteJson(ledgerPath,before); else if(File.Exists(ledgerPath)) File.Delete(ledgerPath);
+            restoring=false;
+            // The uninstall entry this run wrote goes back too: removed on a fresh install or where
+            // it had no version, its earlier version put back on an update.
+            if(registeredOver!=null)
+            {
+                if(before==null||registeredOver=="") Registry.CurrentUser.DeleteSubKeyTree(Key(id),false);
+                else { using var entry=Registry.CurrentUser.OpenSubKey(Key(id),true); entry?.SetValue("DisplayVersion",registeredOver); }
+            }
             throw;
         }
         finally
         {
-            foreach(var path in staged.Values.Concat(previous.Values)) if(File.Exists(path)) File.Delete(path);
-            var journalPath=FullClientInstaller.Destination(root,JournalName); if(File.Exists(journalPath)) File.Delete(journalPath);
+            // A rollback that failed keeps the backups and the journal, so RecoverInstall finishes it
+            // on the next install.
+            if(!restoring)
+            {
+                foreach(var path in staged.Values.Concat(previous.Values)) if(File.Exists(path)) File.Delete(path);
+                var journalPath=FullClientInstaller.Destination(root,JournalName); if(File.Exists(journalPath)) File.Delete(journalPath);
+            }
         }
     }
     static void RecoverInstall(string root,string id)
@@ -222,6 +236,8 @@ public sealed class LauncherInstaller
                 var hash=File.Exists(final)?LauncherUpdateProtocol.Hash(final):null; if(hash==before?.Sha256) continue;
                 if(before==null) File.Delete(final); else File.Copy(saved,final,true);
             }
+            // The new ledger may already be written, so it is put back to the restored files.
+            if(journal.Before.Count>0) ResumableDownload.WriteJson(FullClientInstaller.Destination(root,LedgerName),new Ledger(1,id,root,journal.Before));
         }
         // Leftover staging and backup files are cleared whether or not the install had committed.
         // The journal is deleted last, so a crash here repeats recovery.
