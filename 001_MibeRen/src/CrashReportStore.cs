@@ -35,7 +35,7 @@ internal void Enqueue(AutomaticCrashReport report) { if(!Regex.IsMatch(report.Re
 /// An isolated state root overrides both the configured and default locations.
 /// </summary>
 internal static CrashReportStore? TryCreate(string root)
-{ if(InstalledPaths.IsolatedStateRoot is {} isolated)return new CrashReportStore(root,Path.Combine(isolated,"reports"),Path.Combine(isolated,"dumps")); try { EarlyCrashCapture.ReadConfiguration(out string? folder); return new CrashReportStore(root,null,String.IsNullOrEmpty(folder)?null:folder); } catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or JsonException or System.Security.SecurityException) { Trace.WriteLine(ex);return null; } }
+{ try { if(InstalledPaths.IsolatedStateRoot is {} isolated)return new CrashReportStore(root,Path.Combine(isolated,"reports"),Path.Combine(isolated,"dumps")); EarlyCrashCapture.ReadConfiguration(out string? folder); return new CrashReportStore(root,null,String.IsNullOrEmpty(folder)?null:folder); } catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or JsonException or System.Security.SecurityException) { Trace.WriteLine(ex);return null; } }
 /// <summary>
 /// Control characters are removed before truncating, so "A\nBC" with maximum 2 gives "AB".
 /// </summary>
