@@ -185,11 +185,12 @@ public sealed class LauncherSetupWindow : Window
                 ? "찾은 게임이 없습니다. 다른 위치에 있다면 직접 선택하거나 새로 설치해 주세요."
                 : $"{found.Count}개를 찾았습니다. 사용할 게임을 고르세요.";
             // Prefer the folder that holds the running executable. If none matches, select the
-            // first one found.
+            // first one found. A new install folder or a game folder the user picked while the scan
+            // ran stays chosen.
             var own = Path.GetDirectoryName(Environment.ProcessPath ?? "") ?? "";
             var match = _foundList.Children.OfType<RadioButton>().FirstOrDefault(r => InstalledPaths.Same((string)r.Tag, own))
                         ?? _foundList.Children.OfType<RadioButton>().FirstOrDefault();
-            if (match != null) match.IsChecked = true;
+            if (match != null && !_userPicked && !_foundList.Children.OfType<RadioButton>().Any(r => r.IsChecked == true)) match.IsChecked = true;
         }
         catch (OperationCanceledException)
         {
@@ -402,7 +403,8 @@ public sealed class LauncherSetupWindow : Window
         catch (Exception ex)
         {
             _status.Text = ex.Message;
-            _button.Content = "다시 시도";
+            // Once the launcher is placed, the button only closes the window.
+            _button.Content = _complete ? "완료" : "다시 시도";
         }
         finally
         {
