@@ -334,6 +334,9 @@ internal static class LauncherMigration
   }
   catch(Exception ex)
   {
+   // A committed migration stands: a later failure, such as the older updater's acknowledgement,
+   // neither relabels nor rolls it back.
+   if(job.Stage=="COMMITTED")throw;
    // While the started launcher is still running, nothing is rolled back, because it may already
    // be using the new settings. The job is marked RECOVERY_PENDING, and RecoverPending keeps it as
    // long as that child is alive.
