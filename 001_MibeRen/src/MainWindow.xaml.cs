@@ -614,9 +614,16 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (TryOpenExternalUrl(item.Url))
+        try
         {
-            return;
+            if (TryOpenExternalUrl(item.Url))
+            {
+                return;
+            }
+        }
+        catch (Exception)
+        {
+            // Without a browser the notice opens in the launcher instead.
         }
 
         new NoticeWindow(item) { Owner = this }.ShowDialog();
@@ -624,9 +631,18 @@ public partial class MainWindow : Window
 
     private void MoreNoticesButton_Click(object sender, RoutedEventArgs e)
     {
-        if (!TryOpenExternalUrl(_feed.MoreNoticesUrl))
+        try
         {
-            MessageBox.Show("공지사항 더보기 주소가 등록되지 않았습니다.", "NOVA ONLINE", MessageBoxButton.OK, MessageBoxImage.Information);
+            if (!TryOpenExternalUrl(_feed.MoreNoticesUrl))
+            {
+                MessageBox.Show("공지사항 더보기 주소가 등록되지 않았습니다.", "NOVA ONLINE", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+        }
+        catch (Exception)
+        {
+            MessageBox.Show("브라우저를 열지 못했습니다. 아래 주소로 접속해 주세요.\n" +
+                _feed.MoreNoticesUrl,
+                "NOVA ONLINE", MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }
 
