@@ -403,13 +403,12 @@ public sealed class LauncherSetupWindow : Window
         catch (Exception ex)
         {
             _status.Text = ex.Message;
-            // Once the launcher is placed, the button only closes the window.
             _button.Content = _complete ? "완료" : "다시 시도";
         }
         finally
         {
-            // The button is re-enabled on every path. After a failure it reads 다시 시도, and after
-            // success it closes the window.
+            // The button is re-enabled on every path. After a failure before placement it reads
+            // 다시 시도, and once the launcher is placed it closes the window.
             _running = false;
             _button.IsEnabled = true;
         }
