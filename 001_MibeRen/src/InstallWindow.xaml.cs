@@ -160,9 +160,8 @@ public partial class InstallWindow : Window
         await ConnectExistingAsync(selected);
     }
 
-    private async Task ConnectExistingAsync(string path)
+    private async Task ConnectExistingAsync(string selected)
     {
-        var selected = path;
         // Only one operation runs at a time.
         if (_running is { IsCompleted: false })
             return;

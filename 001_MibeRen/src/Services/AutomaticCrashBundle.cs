@@ -48,7 +48,7 @@ internal static class DiagnosticFiles
             if (!File.Exists(path)) return true;
             // Deletes on close, but the no-sharing open throws if another process holds the file,
             // so a file in use returns false instead of being deleted.
-            using var None = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, 1,
+            using var handle = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, 1,
                 FileOptions.DeleteOnClose);
             return true;
         }

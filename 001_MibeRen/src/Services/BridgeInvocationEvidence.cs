@@ -63,10 +63,10 @@ internal sealed class BridgeInvocationEvidence
         // reads after a failing bridge has cleaned up and into the next user
         // wait, so even a catastrophically oversized line is already complete.
         // Bound the retained tail while retaining its most recent phases.
-        var start_effective = Math.Max(start, currentLength - 65_536);
-        stream.Seek(start_effective, SeekOrigin.Begin);
+        var effectiveStart = Math.Max(start, currentLength - 65_536);
+        stream.Seek(effectiveStart, SeekOrigin.Begin);
         // The cast cannot overflow because at most 65,536 bytes are read.
-        var bytes = new byte[(int)(currentLength - start_effective)];
+        var bytes = new byte[(int)(currentLength - effectiveStart)];
         var used = 0;
         while (used < bytes.Length)
         {
@@ -75,7 +75,7 @@ internal sealed class BridgeInvocationEvidence
             used += read;
         }
         var text = Encoding.UTF8.GetString(bytes, 0, used);
-        if (start_effective > start)
+        if (effectiveStart > start)
         {
             // The tail begins after an arbitrary byte offset; discard a line
             // that started before the requested lower bound.

@@ -152,12 +152,12 @@ internal sealed class ClientFaultRecorder(Process game, string session, string a
                 // in both reads and its bytes match across both, so slots that change between
                 // reads are skipped.
                 uint stamp = u(4); if (stamp == 0 || u(0) != 0 || BitConverter.ToUInt32(copy, o) != 0 || !bytes.AsSpan(o, rs).SequenceEqual(copy.AsSpan(o, rs))) continue;
-                uint saved = u(20), stack = u(24), stackCount = u(28), names = u(80);
+                uint saved = u(20), stack = u(24), stackCount = u(28), frameCount = u(80);
                 // These limits keep every slice inside one record. 15 frames at 88 + n × 8 end at
                 // 208; saved bytes at 208 + 2048 end at 2256; stack at 2256 + 2048 ends at 4304;
                 // 64 hex bytes at 4304 end at 4368, the version 1 record size.
-                if (saved > 2048 || stack > 2048 || stackCount > 64 || names > 15) continue;
-                ulong thread = v(40), @base = v(48);
+                if (saved > 2048 || stack > 2048 || stackCount > 64 || frameCount > 15) continue;
+                ulong address = v(40), @base = v(48);
                 ModuleEvidence? match; lock (_sync) _modules.TryGetValue(@base, out match);
                 // Each module file is hashed at most once per export. A read failure is stored in
                 // place of a hash.
@@ -176,14 +176,14 @@ internal sealed class ClientFaultRecorder(Process game, string session, string a
                     Code = $"0x{u(8):X8}",
                     Flags = u(12),
                     ThreadId = u(16),
-                    ExceptionAddress = $"0x{thread:X}",
+                    ExceptionAddress = $"0x{address:X}",
                     Module = match,
                     ModuleBase = $"0x{@base:X}",
-                    ModuleOffset = @base != 0 && thread >= @base ? $"0x{thread - @base:X}" : null,
+                    ModuleOffset = @base != 0 && address >= @base ? $"0x{address - @base:X}" : null,
                     Parameter0 = $"0x{v(56):X}",
                     Parameter1 = $"0x{v(64):X}",
                     Parameter2 = $"0x{v(72):X}",
-                    Frames = Enumerable.Range(0, (int)names).Select(frame).ToArray(),
+                    Frames = Enumerable.Range(0, (int)frameCount).Select(frame).ToArray(),
                     SavedBase64 = Convert.ToBase64String(bytes, o + 208, (int)saved),
                     StackBase64 = Convert.ToBase64String(bytes, o + 2256, (int)stack),
                     StackHex = Convert.ToHexString(bytes, o + 4304, (int)stackCount),

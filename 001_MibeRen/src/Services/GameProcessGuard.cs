@@ -31,14 +31,14 @@ public static class GameProcessGuard {
     /// </summary>
     internal static Observation Inspect(int pid){
         using var wait=OpenProcess(Synchronize,false,pid);
-        int ok=Marshal.GetLastWin32Error();
+        int waitError=Marshal.GetLastWin32Error();
         uint result=uint.MaxValue;
         // ERROR_INVALID_PARAMETER from OpenProcess means no process has this PID, so it counts as
         // exited.
-        if(!wait.IsInvalid){result=WaitForSingleObject(wait,Signaled);ok=Marshal.GetLastWin32Error();if(result==Signaled)return new(pid,State.Exited,"",0);}
-        else if(ok==InvalidParameter)return new(pid,State.Exited,"",0);
+        if(!wait.IsInvalid){result=WaitForSingleObject(wait,Signaled);waitError=Marshal.GetLastWin32Error();if(result==Signaled)return new(pid,State.Exited,"",0);}
+        else if(waitError==InvalidParameter)return new(pid,State.Exited,"",0);
         using var query=OpenProcess(QueryLimited,false,pid);
-        int open=Marshal.GetLastWin32Error();string image="";
+        int queryError=Marshal.GetLastWin32Error();string image="";
         if(!query.IsInvalid){
             // An exit code other than STILL_ACTIVE proves exit. 259 alone does not prove the
             // process is running, because a process can exit with that code, so the later wait
@@ -48,18 +48,18 @@ public static class GameProcessGuard {
             // characters and is updated to the written length.
             var path=new StringBuilder(32768);int size=path.Capacity;
             if(QueryFullProcessImageName(query,0,path,ref size))image=path.ToString();
-        }else if(open==InvalidParameter)return new(pid,State.Exited,"",0);
+        }else if(queryError==InvalidParameter)return new(pid,State.Exited,"",0);
         // A second zero wait gives the state after the query. Without a SYNCHRONIZE handle the
         // result stays Unknown even when the image was read.
         if(!wait.IsInvalid){
             result=WaitForSingleObject(wait,Signaled);
             if(result==Signaled)return new(pid,State.Exited,image,0);
             if(result==Timeout)return new(pid,State.Running,image,0);
-            ok=Marshal.GetLastWin32Error();
+            waitError=Marshal.GetLastWin32Error();
         }
         // The error reported is the first nonzero one from the wait side, otherwise the query
         // open's error.
-        return new(pid,State.Unknown,image,ok!=0?ok:open);
+        return new(pid,State.Unknown,image,waitError!=0?waitError:queryError);
     }
         internal static bool IsGameName(string name)=>name.Equals("aion",StringComparison.OrdinalIgnoreCase)||name.Equals("aion.bin",StringComparison.OrdinalIgnoreCase);
         static List<Observation> FindBlockers(string clientRoot=null){

@@ -135,18 +135,18 @@ internal static class GameWindow
         Marshal.SetLastPInvokeError(0);
         // Message 0 is WM_NULL. With SMTO_ABORTIFHUNG a hung window fails at once instead of
         // waiting the full 1,000 ms; a zero return means no answer.
-        var sameTarget = candidateProcessId == process.Id &&
+        var responded = candidateProcessId == process.Id &&
             SendMessageTimeout(candidate.Handle, 0, IntPtr.Zero, IntPtr.Zero,
                 SendMessageBlock | SendMessageAbortIfHung,
                 1_000, out _) != IntPtr.Zero;
         var error = Marshal.GetLastWin32Error();
         // The owner is read again after the probe, so a handle destroyed and reused by another
         // process meanwhile is reported as window_changed, not ready.
-        GetWindowThreadProcessId(candidate.Handle, out var expectedProcessId);
-        var same = candidateProcessId == process.Id &&
-            expectedProcessId == process.Id;
-        return new(sameTarget && same, candidate.Handle,
-            !same ? "window_changed" : sameTarget ? "responsive" : "probe_failed",
+        GetWindowThreadProcessId(candidate.Handle, out var ownerAfterProbe);
+        var sameOwner = candidateProcessId == process.Id &&
+            ownerAfterProbe == process.Id;
+        return new(responded && sameOwner, candidate.Handle,
+            !sameOwner ? "window_changed" : responded ? "responsive" : "probe_failed",
             candidate.Thread, candidate.Minimized, candidate.Width, candidate.Height,
             clock.ElapsedMilliseconds, error);
     }

@@ -36,9 +36,9 @@ internal static class LateCrashOriginal
     var d=await store.RegisterAsync(dump,p.Pid,p.CreatedUtc);
     // The follow-up id depends only on the original id, so a retry after a failure before the
     // delete yields the same 32-hex id.
-    string dumpUuid=Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(p.ReportId+":late-original"))).Substring(0,32).ToLowerInvariant();
+    string followUpId=Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(p.ReportId+":late-original"))).Substring(0,32).ToLowerInvariant();
     // At most 14 original facts are kept, plus the two added here.
-    store.Enqueue(p.Report with{ReportId=dumpUuid,Dump=new ReportDump(d.Id,d.Bytes,d.Sha256,true),Facts=[.. p.Report.Facts.Take(14),"lateOriginalFor="+p.ReportId,"validatedPidStartImage=true"]});
+    store.Enqueue(p.Report with{ReportId=followUpId,Dump=new ReportDump(d.Id,d.Bytes,d.Sha256,true),Facts=[.. p.Report.Facts.Take(14),"lateOriginalFor="+p.ReportId,"validatedPidStartImage=true"]});
     DiagnosticFiles.Delete(pending,Path.GetFileName(file));DiagnosticFiles.Delete(pending,Path.GetFileName(file)+".deferred");
    }
    catch(JsonException){File.Move(file,file+".invalid",true);}

@@ -406,8 +406,8 @@ public sealed class LauncherDiagnostics
         // With id 1 at 14:25:30 this gives incident_001_142530.
         string folder = Path.Combine(_session, $"incident_{id:D3}_{DateTime.Now:HHmmss}");
         var appRoot = Directory.GetParent(_root)!.FullName;
-        string voluntaryDirect = StartupCallEvidence.Read(appRoot, _game.Id, _start);
-        string directFailure = StartupCallEvidence.DirectFailure(voluntaryDirect);
+        string startupCalls = StartupCallEvidence.Read(appRoot, _game.Id, _start);
+        string directFailure = StartupCallEvidence.DirectFailure(startupCalls);
         int? code = _game.HasExited ? _game.ExitCode : null;
         CrashReportStore? store = CrashReportStore.TryCreate(Path.GetDirectoryName(_root)!);
         var facts = new List<string>
@@ -421,7 +421,7 @@ public sealed class LauncherDiagnostics
         // later steps throw.
         var initial = new AutomaticCrashReport(Guid.NewGuid().ToString("N"), detectedAt.ToString("O"),
             ClassifyIncident(reason, alive, code, directFailure), "",
-            StartupCallEvidence.TimedOutModule(voluntaryDirect), "",
+            StartupCallEvidence.TimedOutModule(startupCalls), "",
             _clientVersion, typeof(LauncherDiagnostics).Assembly.GetName().Version?.ToString() ?? "", facts.ToArray(), null);
         try { store?.Enqueue(initial); }
         catch (Exception ex) { Remember(new { @event = "automatic_report_queue_failed", kind = ex.GetType().Name }); }
@@ -442,7 +442,7 @@ public sealed class LauncherDiagnostics
         }
         else DiagnosticFiles.AtomicJson(folder, "incident-probe.json", new { at = detectedAt, @event = "rate_limited", endpointAttempted = false });
         File.Copy(Path.Combine(_session, "session.json"), Path.Combine(folder, "session.json"), true);
-        if (voluntaryDirect.Length > 0) File.WriteAllText(Path.Combine(folder, "startup-calls.log"), voluntaryDirect);
+        if (startupCalls.Length > 0) File.WriteAllText(Path.Combine(folder, "startup-calls.log"), startupCalls);
         object startupEvidence = _startupEvidence.Export(folder);
         File.WriteAllText(Path.Combine(folder, "automatic-report.json"), JsonSerializer.Serialize(initial, DiagnosticFiles.Json));
         int? exitCode = _game.HasExited ? _game.ExitCode : null;
@@ -539,7 +539,7 @@ public sealed class LauncherDiagnostics
         string tmp = zip + ".partial";
         try
         {
-            string[] faultStreams = DiagnosticFiles.CreateReferenceZip(folder, tmp);
+            string[] zippedFiles = DiagnosticFiles.CreateReferenceZip(folder, tmp);
             using (var archive = ZipFile.OpenRead(tmp))
             {
                 if (archive.GetEntry("summary.json") is null) throw new IOException("Diagnostic ZIP summary missing");
@@ -568,10 +568,10 @@ public sealed class LauncherDiagnostics
             Status = "진단 ZIP 저장 완료 · error 폴더";
             // Only the streams reported by CreateReferenceZip are removed. The folder is deleted
             // only if nothing else remains in it.
-            foreach (string file in faultStreams) File.Delete(file);
+            foreach (string file in zippedFiles) File.Delete(file);
             if (!Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder, false);
             // Keeps the two newest archives in the error folder.
-            LauncherDiagnostics.RetainLatestTwoArchives(_root);
+            RetainLatestTwoArchives(_root);
         }
         catch (Exception ex)
         { Remember(new { at = DateTimeOffset.Now, @event = "zip_failed", error = ex.Message, incidentFolder = folder }); Status = "ZIP 저장 실패 · error 폴더의 원본 기록은 보존됨"; }

@@ -23,9 +23,9 @@ namespace MibeRen.Services
                     string id = Guid.NewGuid().ToString("N");
                     string now = DateTimeOffset.UtcNow.ToString("O");
                     // Any HttpRequestException is classed as a patch failure.
-                    string pipelineFailure = error is HttpRequestException ? "patch_failure" : "unknown";
+                    string kind = error is HttpRequestException ? "patch_failure" : "unknown";
                     reports.Enqueue(new AutomaticCrashReport(
-                        id, now, pipelineFailure, "", "", "", "",
+                        id, now, kind, "", "", "", "",
                         typeof(LauncherErrorLog).Assembly.GetName().Version?.ToString() ?? "",
                         ["errorType=" + error.GetType().Name, "httpStatus=" + (error is HttpRequestException http ? http.StatusCode?.ToString() : null), "rootCauseConfirmed=false"],
                         null,
@@ -158,10 +158,10 @@ namespace MibeRen.Services
                 // This is set only after a successful enqueue. A second call for the same
                 // exception then returns early instead of queuing a duplicate.
                 error.Data[QueuedKey] = true;
-                int pipeline = WindowsCode(error);
+                int code = WindowsCode(error);
                 // Only these Windows codes, or a failure at game_start, go on to the antivirus
                 // lookup. Every other failure keeps just the first report.
-                if (pipeline != 5 && pipeline is not (225 or 226) && context.Stage != "game_start") return;
+                if (code != 5 && code is not (225 or 226) && context.Stage != "game_start") return;
                 AntivirusDiagnostics.Snapshot? snapshot = null;
                 AntivirusEvidence evidence = new("unavailable");
                 // A timeout becomes "timeout". Any other failure leaves the state at

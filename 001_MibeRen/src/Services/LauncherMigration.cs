@@ -229,7 +229,7 @@ internal static class LauncherMigration
   InstalledPaths.ValidateGameRootFor(game,appRoot);if(!HasGame(game))throw new IOException("기존 게임 파일을 확인하지 못했습니다.");
   // Keeps the source open with FileShare.Read until the method ends, so it cannot be written or
   // deleted while it is installed and hashed.
-  LauncherUpdateProtocol.RequireRegularPath(source);using var source0=new FileStream(source,FileMode.Open,FileAccess.Read,FileShare.Read);
+  LauncherUpdateProtocol.RequireRegularPath(source);using var sourceLock=new FileStream(source,FileMode.Open,FileAccess.Read,FileShare.Read);
   // FileShare.None makes a second concurrent migration on the same state root fail to open the
   // lock.
   Directory.CreateDirectory(InstalledPaths.StateRoot);using var stateLock=new FileStream(Path.Combine(InstalledPaths.StateRoot,"migration.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
@@ -237,7 +237,7 @@ internal static class LauncherMigration
   if(existingProfile is not null&&!Same(existingProfile.GameRoot,game))throw new IOException("이미 연결된 다른 게임 폴더를 보존했습니다. 설치 관리에서 확인해 주세요.");
   var desired=ReadLegacyConfig(Path.GetDirectoryName(source)!)??ReadLegacyConfig(game)??new LauncherConfig();desired.ClientRoot=game;
   var payloadHash=Hash(source)??throw new IOException("전환 원본이 없습니다.");
-  var jobRoot=Root;var id=Guid.NewGuid();var backup=Path.Combine(jobRoot,id.ToString("N"));Directory.CreateDirectory(backup);
+  var backup=Path.Combine(Root,Guid.NewGuid().ToString("N"));Directory.CreateDirectory(backup);
   var jobPath=Path.Combine(backup,"job.json");var owned=LauncherInstaller.IsOwnedInstallation(appRoot,options.Product);
   Process? child=null;var current=Process.GetCurrentProcess();
   try

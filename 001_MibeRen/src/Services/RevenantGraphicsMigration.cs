@@ -104,7 +104,7 @@ internal static class RevenantGraphicsMigration
     internal static byte[] Rewrite(byte[] raw, IReadOnlyDictionary<string,string> values)
     {
         using var output = new MemoryStream(); var seen = new HashSet<string>(StringComparer.Ordinal);
-        var start = 0; int legacySuffix = 0, overlaySuffix = 0;
+        var start = 0; int plainLines = 0, maskedLines = 0;
         while (start < raw.Length)
         {
             var end = Array.IndexOf(raw, (byte)10, start); if (end < 0) end = raw.Length;
@@ -112,20 +112,20 @@ internal static class RevenantGraphicsMigration
             var lineRaw = raw[start..content];
             // A line counts as inverted when more than a third of its bytes are above 127. A
             // 30-byte line needs at least 11 such bytes.
-            var overlay = lineRaw.Length != 0 && lineRaw.Count(v => v > 127) > lineRaw.Length / 3;
-            var plain = overlay ? lineRaw.Select(v => (byte)(v ^ 0xFF)).ToArray() : lineRaw;
+            var masked = lineRaw.Length != 0 && lineRaw.Count(v => v > 127) > lineRaw.Length / 3;
+            var plain = masked ? lineRaw.Select(v => (byte)(v ^ 0xFF)).ToArray() : lineRaw;
             // Latin-1 maps each byte to one char and back, so unmatched text round-trips
             // byte-for-byte.
             var line = Encoding.Latin1.GetString(plain);
             // Only group 4, the signed integer, is replaced: SHADOW = "2" becomes SHADOW = "4".
             var match = System.Text.RegularExpressions.Regex.Match(line, "^(\\s*)([A-Za-z0-9_]+)(\\s*=\\s*\\\"?)(-?\\d+)(\\\"?.*)$");
-            if (match.Success) { if (overlay) overlaySuffix++; else legacySuffix++; }
+            if (match.Success) { if (masked) maskedLines++; else plainLines++; }
             if (match.Success && values.TryGetValue(match.Groups[2].Value, out var replacement))
             {
                 if (!seen.Add(match.Groups[2].Value)) throw new InvalidDataException("Duplicate graphics key: " + match.Groups[2].Value);
                 var replaced = line[..match.Groups[4].Index] + replacement + line[(match.Groups[4].Index + match.Groups[4].Length)..];
                 var encoded = Encoding.Latin1.GetBytes(replaced);
-                if (overlay) for (var i=0;i<encoded.Length;i++) encoded[i] ^= 0xFF;
+                if (masked) for (var i=0;i<encoded.Length;i++) encoded[i] ^= 0xFF;
                 output.Write(encoded);
             }
             else output.Write(lineRaw);
@@ -143,7 +143,7 @@ internal static class RevenantGraphicsMigration
                 var line = Encoding.ASCII.GetBytes(p.Key + " = \"" + p.Value + "\"");
                 // Appended lines are inverted only when inverted key lines outnumbered plain ones.
                 // A tie or an empty file gives plain text.
-                if (overlaySuffix > legacySuffix) for (var i=0;i<line.Length;i++) line[i]^=0xFF;
+                if (maskedLines > plainLines) for (var i=0;i<line.Length;i++) line[i]^=0xFF;
                 output.Write(line); output.Write([13,10]);
             }
         }

@@ -323,7 +323,7 @@ public sealed class UiScalePatchService
             Array.Copy(UiScaleRange200, 0, patchedPattern, 6, UiScaleRange200.Length);
             var patchedMatches = FindPattern(moduleBytes, patchedPattern);
             var originalRuntimeClamp130 = FindPattern(moduleBytes, RuntimeClamp130Pattern);
-            var originalRuntimeClamp200 = FindPattern(moduleBytes, RuntimeClamp200Pattern);
+            var patchedRuntimeClamp200 = FindPattern(moduleBytes, RuntimeClamp200Pattern);
             var resolutionRules = architecture == "64"
                 ? X64ResolutionLimitRules
                 : X86ResolutionLimitRules;
@@ -351,7 +351,7 @@ public sealed class UiScalePatchService
             // form.
             if (matches.Count == 0 && patchedMatches.Count == 2
                                   && originalRuntimeClamp130.Count == 0
-                                  && originalRuntimeClamp200.Count == 4
+                                  && patchedRuntimeClamp200.Count == 4
                                   && resolutionAlreadyPatched
                                   && goldSandAlreadyPatched)
             {
@@ -366,8 +366,8 @@ public sealed class UiScalePatchService
             // unknown build and nothing is written.
             var sliderPatternSettled = (matches.Count == 2 && patchedMatches.Count == 0)
                                        || (matches.Count == 0 && patchedMatches.Count == 2);
-            var runtimePatternSettled = (originalRuntimeClamp130.Count == 4 && originalRuntimeClamp200.Count == 0)
-                                       || (originalRuntimeClamp130.Count == 0 && originalRuntimeClamp200.Count == 4);
+            var runtimePatternSettled = (originalRuntimeClamp130.Count == 4 && patchedRuntimeClamp200.Count == 0)
+                                       || (originalRuntimeClamp130.Count == 0 && patchedRuntimeClamp200.Count == 4);
             var resolutionPatternSettled = resolutionRules
                 .Select((_, index) => (originalResolutionMatches[index].Count == 1
                                        && patchedResolutionMatches[index].Count == 0)
@@ -381,14 +381,14 @@ public sealed class UiScalePatchService
             if (!sliderPatternSettled || !runtimePatternSettled
                                      || !resolutionPatternSettled || !goldSandPatternSettled)
             {
-                var expectedState = patchedMatches.Count + originalRuntimeClamp200.Count
+                var expectedState = patchedMatches.Count + patchedRuntimeClamp200.Count
                                     + patchedGoldSandGoldBar.Count;
                 return new UiScalePatchResult(
                     false,
                     expectedState,
                     "알 수 없는 game.dll 빌드라 안전하게 건너뜁니다. "
                     + $"슬라이더 원본/적용={matches.Count}/{patchedMatches.Count}, "
-                    + $"실배율 원본/적용={originalRuntimeClamp130.Count}/{originalRuntimeClamp200.Count}, "
+                    + $"실배율 원본/적용={originalRuntimeClamp130.Count}/{patchedRuntimeClamp200.Count}, "
                     + $"해상도 제한 원본/적용={originalResolutionMatches.Sum(x => x.Count)}/"
                     + $"{patchedResolutionMatches.Sum(x => x.Count)}, "
                     + $"황금모래 금괴 원본/적용={originalGoldSandGoldBar.Count}/"
@@ -410,7 +410,7 @@ public sealed class UiScalePatchService
                 {
                     return new UiScalePatchResult(
                         false,
-                        patchedMatches.Count + originalRuntimeClamp200.Count,
+                        patchedMatches.Count + patchedRuntimeClamp200.Count,
                         $"UI 배율 코드 보호를 변경하지 못했습니다. Windows 오류 {Marshal.GetLastWin32Error()}");
                 }
 
@@ -426,7 +426,7 @@ public sealed class UiScalePatchService
                     {
                         return new UiScalePatchResult(
                             false,
-                            patchedMatches.Count + originalRuntimeClamp200.Count,
+                            patchedMatches.Count + patchedRuntimeClamp200.Count,
                             $"UI 배율 코드를 쓰지 못했습니다. Windows 오류 {Marshal.GetLastWin32Error()}");
                     }
                 }
@@ -451,7 +451,7 @@ public sealed class UiScalePatchService
                 {
                     return new UiScalePatchResult(
                         false,
-                        patchedMatches.Count + originalRuntimeClamp200.Count,
+                        patchedMatches.Count + patchedRuntimeClamp200.Count,
                         $"실제 UI 배율 상한 코드 보호를 변경하지 못했습니다. Windows 오류 {Marshal.GetLastWin32Error()}");
                 }
 
@@ -467,7 +467,7 @@ public sealed class UiScalePatchService
                     {
                         return new UiScalePatchResult(
                             false,
-                            patchedMatches.Count + originalRuntimeClamp200.Count,
+                            patchedMatches.Count + patchedRuntimeClamp200.Count,
                             $"실제 UI 배율 상한을 쓰지 못했습니다. Windows 오류 {Marshal.GetLastWin32Error()}");
                     }
                 }
@@ -494,7 +494,7 @@ public sealed class UiScalePatchService
                     {
                         return new UiScalePatchResult(
                             false,
-                            patchedMatches.Count + originalRuntimeClamp200.Count,
+                            patchedMatches.Count + patchedRuntimeClamp200.Count,
                             $"해상도 UI 제한 코드 보호를 변경하지 못했습니다. Windows 오류 {Marshal.GetLastWin32Error()}");
                     }
 
@@ -510,7 +510,7 @@ public sealed class UiScalePatchService
                         {
                             return new UiScalePatchResult(
                                 false,
-                                patchedMatches.Count + originalRuntimeClamp200.Count,
+                                patchedMatches.Count + patchedRuntimeClamp200.Count,
                                 $"해상도 UI 제한 코드를 쓰지 못했습니다. Windows 오류 {Marshal.GetLastWin32Error()}");
                         }
                     }
@@ -533,7 +533,7 @@ public sealed class UiScalePatchService
                 {
                     return new UiScalePatchResult(
                         false,
-                        patchedMatches.Count + originalRuntimeClamp200.Count + patchedGoldSandGoldBar.Count,
+                        patchedMatches.Count + patchedRuntimeClamp200.Count + patchedGoldSandGoldBar.Count,
                         "황금모래상회 금괴 표시 코드 보호를 변경하지 못했습니다. "
                         + $"Windows 오류 {Marshal.GetLastWin32Error()}");
                 }
@@ -550,7 +550,7 @@ public sealed class UiScalePatchService
                     {
                         return new UiScalePatchResult(
                             false,
-                            patchedMatches.Count + originalRuntimeClamp200.Count + patchedGoldSandGoldBar.Count,
+                            patchedMatches.Count + patchedRuntimeClamp200.Count + patchedGoldSandGoldBar.Count,
                             "황금모래상회 금괴 표시 코드를 쓰지 못했습니다. "
                             + $"Windows 오류 {Marshal.GetLastWin32Error()}");
                     }
@@ -570,7 +570,7 @@ public sealed class UiScalePatchService
             {
                 return new UiScalePatchResult(
                     false,
-                    patchedMatches.Count + originalRuntimeClamp200.Count,
+                    patchedMatches.Count + patchedRuntimeClamp200.Count,
                     "적용 후 game.dll을 다시 읽지 못했습니다.");
             }
 
