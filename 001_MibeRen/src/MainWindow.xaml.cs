@@ -317,7 +317,7 @@ public partial class MainWindow : Window
             {
                 Category = "업데이트",
                 Title = "등록된 업데이트가 없습니다",
-                Content = "상세 내용은 디스코드에서 확인해 주세요."
+                Content = UpdateNoticeService.DetailsHint
             });
         }
         NoticeList.ItemsSource = _feed.Notices;

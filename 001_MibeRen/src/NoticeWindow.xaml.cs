@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using MibeRen.Models;
+using MibeRen.Services;
 
 namespace MibeRen;
 
@@ -31,7 +32,7 @@ public partial class NoticeWindow : Window
             : string.IsNullOrWhiteSpace(content)
                 || content == "디스코드 참조"
                 || content == "디스코드 확인"
-                || content == "상세 내용은 디스코드에서 확인해 주세요."
+                || content == UpdateNoticeService.DetailsHint
                   ? "새로운 소식과 변경 사항을 확인해 주세요."
                   : content;
 

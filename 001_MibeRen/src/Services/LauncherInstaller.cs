@@ -120,7 +120,7 @@ public sealed class LauncherInstaller
         if(shortcutPaths!=null && id!="DorvoTix.Launcher.QA20261025") throw new IOException("바로가기 시험 경로는 격리 시험에서만 사용합니다.");
         root=SafeRoot(root);
         source=Path.GetFullPath(source); LauncherUpdateProtocol.RequireRegularPath(source);
-        using var mutex=new Mutex(false,id==ProductId?@"MibeRen_8E58E0EA_6C71_4A0B_A4F3_D28C82B062C0":@"Local\MOON-INSTALLER-QA-20261025");
+        using var mutex=new Mutex(false,id==ProductId?LauncherUpdateProtocol.MutexName:@"Local\MOON-INSTALLER-QA-20261025");
         // WaitOne(0) does not wait. An abandoned mutex still grants ownership, because its
         // previous holder ended without releasing it.
         bool owns=false; try{owns=mutex.WaitOne(0);}catch(AbandonedMutexException){owns=true;}

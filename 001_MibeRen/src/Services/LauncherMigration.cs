@@ -137,7 +137,7 @@ internal static class LauncherMigration
    var sandbox=Path.GetDirectoryName(InstalledPaths.StateRoot)!;
    if(!Inside(job.AppRoot,sandbox)||!Inside(job.Source,sandbox)||!Inside(job.GameRoot,sandbox))throw new IOException("격리 전환 경계 밖입니다.");
   }
-  else if(job.Product!="DorvoTix.Launcher"||!Same(job.AppRoot,LauncherInstaller.DefaultRoot)||!Same(job.ParentImage,job.Source))throw new IOException("설치형 전환 대상이 다릅니다.");
+  else if(job.Product!=LauncherInstaller.ProductId||!Same(job.AppRoot,LauncherInstaller.DefaultRoot)||!Same(job.ParentImage,job.Source))throw new IOException("설치형 전환 대상이 다릅니다.");
   InstalledPaths.ValidateGameRootFor(job.GameRoot,job.AppRoot);
   LauncherUpdateProtocol.RequireRegularPath(job.Source);LauncherUpdateProtocol.RequireRegularPath(job.AppRoot);
   return job;
@@ -184,8 +184,8 @@ internal static class LauncherMigration
   // Migration runs only on a plain launch or right after an old-style update completes, and never
   // in isolated, candidate or in-place modes.
   if(InstalledPaths.IsolatedStateRoot is not null||CandidateBuild.Enabled||InstalledPaths.IsInPlace
-    ||!((args.Length==0)||(args.Length==2&&args[0]=="--miberen-update-complete")))return false;
-  var current=Path.GetFullPath(Environment.ProcessPath!);if(ContinueInstalled(current,args,LauncherInstaller.DefaultRoot,"DorvoTix.Launcher"))return false;
+    ||!((args.Length==0)||(args.Length==2&&args[0]==LauncherUpdateProtocol.CompleteFlag)))return false;
+  var current=Path.GetFullPath(Environment.ProcessPath!);if(ContinueInstalled(current,args,LauncherInstaller.DefaultRoot,LauncherInstaller.ProductId))return false;
   string? oldJob=null;
   if(args.Length==2)
   {
@@ -203,14 +203,14 @@ internal static class LauncherMigration
    if(oldJob!=null)throw new IOException("기존 게임 폴더를 확인하지 못해 원래 런처로 복구합니다.");
    return false;
   }
-  await ExecuteAsync(current,game,new(LauncherInstaller.DefaultRoot,"DorvoTix.Launcher"),oldJob);
+  await ExecuteAsync(current,game,new(LauncherInstaller.DefaultRoot,LauncherInstaller.ProductId),oldJob);
   return true;
  }
  internal static bool ContinueInstalled(string source,string[] args,string applicationRoot,string product)
  {
   if(!Same(Path.GetDirectoryName(source)!,applicationRoot))return false;
   if(LauncherInstaller.IsOwnedInstallation(applicationRoot,product))return true;
-  if(args.Length==2&&args[0]=="--miberen-update-complete")
+  if(args.Length==2&&args[0]==LauncherUpdateProtocol.CompleteFlag)
   {
    var job=LauncherUpdateProtocol.ReadJob(args[1],false);
    if(!Same(job.Job.Target,source)||!LauncherInstaller.IsPendingUpdateInstallation(applicationRoot,job.Job,job.Release,product))

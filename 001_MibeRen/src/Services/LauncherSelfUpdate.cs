@@ -91,10 +91,10 @@ internal static class LauncherPlacement
         if (!IsUsableNewFolder(folder))
             throw new IOException("새 설치에는 비어 있는 폴더를 선택해 주세요. 이미 게임이 있는 폴더라면 찾은 게임 목록에서 선택해 주세요.");
         Directory.CreateDirectory(folder);
-        var marker = Path.Combine(folder, ".miberen");
+        var marker = Path.Combine(folder, InstalledPaths.InPlaceStateName);
         LauncherUpdateProtocol.RequireRegularPath(marker);
         Directory.CreateDirectory(marker);
-        var placementFile = Path.Combine(marker, "placement.json");
+        var placementFile = Path.Combine(marker, InstalledPaths.PlacementName);
         // Written only once, so the first placement time is kept.
         if (!File.Exists(placementFile))
             ResumableDownload.WriteJson(placementFile, new Placement(1, DateTimeOffset.UtcNow.ToString("O"),
@@ -171,13 +171,13 @@ public sealed class LauncherSelfUpdateService
         var target = EnsureCanonicalTarget(runningPath);
         // A failed-<hash> marker means this exact release already failed, so it is not tried
         // again.
-        var failures = Path.Combine(Path.GetDirectoryName(target)!, ".miberen-update", "failed-" + release.Sha256.ToUpperInvariant() + ".txt");
+        var failures = Path.Combine(Path.GetDirectoryName(target)!, LauncherUpdateProtocol.RootName, "failed-" + release.Sha256.ToUpperInvariant() + ".txt");
         if (File.Exists(failures))
         {
             progress?.Report(new PatchProgress("이전 런처 업데이트를 복구했습니다. 기존 런처로 계속합니다.", 0, 0));
             return null;
         }
-        var work = Path.Combine(Path.GetDirectoryName(target)!, ".miberen-update", Guid.NewGuid().ToString("N"));
+        var work = Path.Combine(Path.GetDirectoryName(target)!, LauncherUpdateProtocol.RootName, Guid.NewGuid().ToString("N"));
         LauncherUpdateProtocol.RequireRegularPath(work);
         Directory.CreateDirectory(work);
         var next = Path.Combine(work, "next.exe");
@@ -271,7 +271,7 @@ public sealed class LauncherSelfUpdateService
         var helper = Path.Combine(directory, "helper.exe");
         if (LauncherUpdateProtocol.Hash(helper) != job.OldSha256) throw new IOException("업데이트 도우미가 변경되었습니다.");
         var startInfo = new ProcessStartInfo(helper) { WorkingDirectory = directory, UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };
-        startInfo.ArgumentList.Add("--moon-apply-launcher-update");
+        startInfo.ArgumentList.Add(LauncherUpdateProtocol.ApplyFlag);
         startInfo.ArgumentList.Add(jobPath);
         using var process = Process.Start(startInfo) ?? throw new IOException("업데이트 도우미를 실행하지 못했습니다.");
         // Polls 150 times at 100 ms, about 15 seconds for the helper to signal ready.
@@ -325,7 +325,7 @@ internal static class LauncherUpdateCleanup
 
     internal static Outcome Run(string launcherPath, string? activeJob, DateTime utcNow)
     {
-        var root = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(launcherPath))!, ".miberen-update");
+        var root = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(launcherPath))!, LauncherUpdateProtocol.RootName);
         if (!Directory.Exists(root)) return new(0, 0, 0, 0);
         LauncherUpdateProtocol.RequireRegularPath(root);
         var active = activeJob is null ? null : Path.GetDirectoryName(Path.GetFullPath(activeJob));
