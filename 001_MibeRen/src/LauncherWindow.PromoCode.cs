@@ -18,9 +18,6 @@ public partial class PromoRewardWindow
     private static readonly Brush Plain = new SolidColorBrush(Color.FromRgb(216, 229, 225));
     private static readonly Brush Gold = new SolidColorBrush(Color.FromRgb(232, 211, 168));
 
-    /// <summary>
-    /// _busy blocks a second claim from the button or Enter while one is in flight.
-    /// </summary>
     private readonly PromoClient _client = new();
     private readonly CancellationTokenSource _cts = new();
     private PromoConfigReply _config = PromoConfigReply.Default();
@@ -28,6 +25,9 @@ public partial class PromoRewardWindow
     /// Submitting waits for the server config; the built-in defaults alone never allow it.
     /// </summary>
     private bool _configLoaded;
+    /// <summary>
+    /// _busy blocks a second claim from the button or Enter while one is in flight.
+    /// </summary>
     private bool _busy;
 
     private TextBox[] Boxes => new[] { Link1Box, Link2Box, Link3Box };

@@ -1,14 +1,4 @@
-using MibeRen.Models;
-using System.Net.Http;
-using System.IO.Compression;
-using System.Buffers;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Net.Sockets;
-using System.Diagnostics.Eventing.Reader;
-using System.Numerics;
-using System.Runtime.CompilerServices;
 
 namespace MibeRen.Models;
 

@@ -113,7 +113,6 @@ internal static class ClarityGraphicsMigration
         foreach (Entry entry in entries)
         {
             string path = Path.Combine(root, entry.Name);
-            _ = Path.Combine(directory, entry.Name + ".before");
             // A file that was absent before the run is removed instead of restored.
             if (entry.Existed) Atomic(path, data[entry.Name]);
             else if (File.Exists(path)) File.Delete(path);

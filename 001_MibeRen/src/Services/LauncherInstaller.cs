@@ -385,7 +385,7 @@ public sealed class LauncherInstaller
             if(!(Type.GetTypeFromProgID("WScript.Shell") is { } shellType)) continue;
             dynamic shell=Activator.CreateInstance(shellType)!; object? link=null;
             try {
-                link=shell.CreateShortcut(path); dynamic dynamicLink=(dynamic)link!;
+                link=shell.CreateShortcut(path); dynamic dynamicLink=link!;
                 if(string.Equals((string)dynamicLink.TargetPath,Path.Combine(root,"MibeRen.exe"),StringComparison.OrdinalIgnoreCase))
                     File.Delete(path);
             } finally { if(link!=null) Marshal.FinalReleaseComObject(link); Marshal.FinalReleaseComObject(shell); }
