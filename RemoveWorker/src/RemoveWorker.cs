@@ -23,19 +23,19 @@ public static class RemoveWorker {
  /// Checks the path and every ancestor and rejects any reparse point, so a link cannot redirect
  /// deletion outside the app root.
  /// </summary>
- static void Plain(string p){for(string x=Full(p);!string.IsNullOrEmpty(x);x=Path.GetDirectoryName(x)) if((File.Exists(x)||Directory.Exists(x))&&(File.GetAttributes(x)&FileAttributes.ReparsePoint)!=0) throw new IOException("Linked path rejected");}
+ static void RequirePlain(string p){for(string x=Full(p);!string.IsNullOrEmpty(x);x=Path.GetDirectoryName(x)) if((File.Exists(x)||Directory.Exists(x))&&(File.GetAttributes(x)&FileAttributes.ReparsePoint)!=0) throw new IOException("Linked path rejected");}
  /// <summary>
  /// The trailing backslash in the prefix test keeps a sibling like C:\App2 from passing for root
  /// C:\App.
  /// </summary>
- static string Child(string root,string relative){ if(!Names.Contains(relative)&&relative!="launcher-owned-files.json"&&relative!=".launcher-install.lock") throw new IOException("Unowned path"); string p=Full(Path.Combine(root,relative.Replace('/','\\')));Plain(p); if(!p.StartsWith(Full(root)+"\\",StringComparison.OrdinalIgnoreCase))throw new IOException("Escaped root"); return p;}
- static T Read<T>(string p){Plain(p);if(new FileInfo(p).Length>65536)throw new IOException("Oversized record"); using(var s=File.OpenRead(p))return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(s);}
+ static string Child(string root,string relative){ if(!Names.Contains(relative)&&relative!="launcher-owned-files.json"&&relative!=".launcher-install.lock") throw new IOException("Unowned path"); string p=Full(Path.Combine(root,relative.Replace('/','\\')));RequirePlain(p); if(!p.StartsWith(Full(root)+"\\",StringComparison.OrdinalIgnoreCase))throw new IOException("Escaped root"); return p;}
+ static T Read<T>(string p){RequirePlain(p);if(new FileInfo(p).Length>65536)throw new IOException("Oversized record"); using(var s=File.OpenRead(p))return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(s);}
  static string Hash(Stream s){using(var a=SHA256.Create())return BitConverter.ToString(a.ComputeHash(s)).Replace("-","");}
  static string Hash(string p){using(var s=File.OpenRead(p))return Hash(s);} 
  /// <summary>
  /// A missing file counts as success; the caller counts a deletion only if the file existed first.
  /// </summary>
- static bool DeleteVerified(string p,string hash,out bool changed){changed=false; if(!File.Exists(p))return true; Plain(p);
+ static bool DeleteVerified(string p,string hash,out bool changed){changed=false; if(!File.Exists(p))return true; RequirePlain(p);
   try{
   // Share mode 0 with read and delete access means no other handle can open the file while it is
   // hashed, so the hashed bytes are the bytes deleted.
@@ -49,27 +49,27 @@ public static class RemoveWorker {
  /// An empty root skips the check. An unreadable game path throws rather than being assumed not
  /// running.
  /// </summary>
- static void NoGame(string root){ if(string.IsNullOrEmpty(root))return; foreach(Process pr in Process.GetProcesses()){using(pr){string name;try{name=pr.ProcessName;}catch{continue;} if(!Same(name,"aion")&&!Same(name,"aion.bin"))continue; string path;try{if(pr.HasExited)continue;path=pr.MainModule.FileName;}catch{throw new IOException("Game identity is unknown");} if(Full(path).StartsWith(Full(root)+"\\",StringComparison.OrdinalIgnoreCase)) throw new IOException("Game is still running");}}}
+ static void RequireNoGame(string root){ if(string.IsNullOrEmpty(root))return; foreach(Process pr in Process.GetProcesses()){using(pr){string name;try{name=pr.ProcessName;}catch{continue;} if(!Same(name,"aion")&&!Same(name,"aion.bin"))continue; string path;try{if(pr.HasExited)continue;path=pr.MainModule.FileName;}catch{throw new IOException("Game identity is unknown");} if(Full(path).StartsWith(Full(root)+"\\",StringComparison.OrdinalIgnoreCase)) throw new IOException("Game is still running");}}}
  [STAThread]
  public static int Main(string[] args){ string work=null;
-  try{ if(args.Length!=1)return 2; string json=Full(args[0]); work=Path.GetDirectoryName(json); Plain(json); var j=Read<Job>(json);
-  if(j.Product!="DorvoTix.Launcher" && j.Product!="DorvoTix.Launcher.QA20261025") throw new IOException("Invalid product");
-  Guid id;if(!Guid.TryParseExact(Path.GetFileName(work),"N",out id)||!Same(Path.GetDirectoryName(work),Path.Combine(Full(j.StateRoot),"uninstall"))||Path.GetFileName(json)!="job.json"||!Same(Process.GetCurrentProcess().MainModule.FileName,Path.Combine(work,"remove.exe")))throw new IOException("Invalid worker boundary");
-  string normal=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"DorvoTix","Launcher"); if(j.Product=="DorvoTix.Launcher"&&!Same(j.StateRoot,normal)) throw new IOException("Invalid state root");
-  if(j.Product!="DorvoTix.Launcher" && File.ReadAllText(Path.Combine(j.StateRoot,"MOON_ISOLATED_TEST.marker"))!="launcher_complete_20261025")throw new IOException("QA marker missing");
+  try{ if(args.Length!=1)return 2; string json=Full(args[0]); work=Path.GetDirectoryName(json); RequirePlain(json); var job=Read<Job>(json);
+  if(job.Product!="DorvoTix.Launcher" && job.Product!="DorvoTix.Launcher.QA20261025") throw new IOException("Invalid product");
+  Guid id;if(!Guid.TryParseExact(Path.GetFileName(work),"N",out id)||!Same(Path.GetDirectoryName(work),Path.Combine(Full(job.StateRoot),"uninstall"))||Path.GetFileName(json)!="job.json"||!Same(Process.GetCurrentProcess().MainModule.FileName,Path.Combine(work,"remove.exe")))throw new IOException("Invalid worker boundary");
+  string normal=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"DorvoTix","Launcher"); if(job.Product=="DorvoTix.Launcher"&&!Same(job.StateRoot,normal)) throw new IOException("Invalid state root");
+  if(job.Product!="DorvoTix.Launcher" && File.ReadAllText(Path.Combine(job.StateRoot,"MOON_ISOLATED_TEST.marker"))!="launcher_complete_20261025")throw new IOException("QA marker missing");
   // Rejects drive roots, since "C:\" trims to "C:" with length 2, and UNC paths.
-  string root=Full(j.AppRoot);Plain(root);if(root.Length<4||root.StartsWith("\\\\")||Same(root,Path.GetPathRoot(root).TrimEnd('\\')))throw new IOException("Invalid app root");
-  string uk=@"Software\Microsoft\Windows\CurrentVersion\Uninstall\"+j.Product;using(var k=Registry.CurrentUser.OpenSubKey(uk))if(k==null||!Same(k.GetValue("InstallLocation") as string,root))throw new IOException("Registration mismatch");
-  string lp=Child(root,"launcher-owned-files.json"); if(!Same(Hash(lp),j.LedgerHash))throw new IOException("Ledger changed"); var l=Read<Ledger>(lp);
+  string root=Full(job.AppRoot);RequirePlain(root);if(root.Length<4||root.StartsWith("\\\\")||Same(root,Path.GetPathRoot(root).TrimEnd('\\')))throw new IOException("Invalid app root");
+  string uninstallKey=@"Software\Microsoft\Windows\CurrentVersion\Uninstall\"+job.Product;using(var key=Registry.CurrentUser.OpenSubKey(uninstallKey))if(key==null||!Same(key.GetValue("InstallLocation") as string,root))throw new IOException("Registration mismatch");
+  string ledgerPath=Child(root,"launcher-owned-files.json"); if(!Same(Hash(ledgerPath),job.LedgerHash))throw new IOException("Ledger changed"); var ledger=Read<Ledger>(ledgerPath);
   // Requires exactly the three known names, each once, with a 64-digit hex hash.
-  if(l.Schema!=1||l.Product!=j.Product||!Same(l.AppRoot,root)||l.Files.Length!=3||l.Files.Select(f=>f.Path).Distinct().Count()!=3||l.Files.Any(f=>!Names.Contains(f.Path)||f.Sha256.Length!=64||f.Sha256.Any(c=>!Uri.IsHexDigit(c))))throw new IOException("Invalid ownership record");
+  if(ledger.Schema!=1||ledger.Product!=job.Product||!Same(ledger.AppRoot,root)||ledger.Files.Length!=Names.Length||ledger.Files.Select(f=>f.Path).Distinct().Count()!=Names.Length||ledger.Files.Any(f=>!Names.Contains(f.Path)||f.Sha256.Length!=64||f.Sha256.Any(c=>!Uri.IsHexDigit(c))))throw new IOException("Invalid ownership record");
   // ArgumentException means the parent is already gone. Matching start ticks guards against a
   // reused PID.
-  try{using(var p=Process.GetProcessById(j.ParentPid)){ if(!p.StartTime.ToUniversalTime().Ticks.Equals(j.ParentStartTicks)||!Same(p.MainModule.FileName,Child(root,"MibeRen.exe")))throw new IOException("Parent identity mismatch");if(!p.WaitForExit(30000))throw new IOException("Launcher has not exited");}}catch(ArgumentException){}
-  NoGame(j.GameRoot); int deleted=0,preserved=0,busy=0;
-  foreach(var f in l.Files){var pth=Child(root,f.Path); bool changed;bool existed=File.Exists(pth); if(DeleteVerified(pth,f.Sha256,out changed)){if(existed)deleted++;} else if(changed)preserved++;else busy++;}
+  try{using(var parent=Process.GetProcessById(job.ParentPid)){ if(!parent.StartTime.ToUniversalTime().Ticks.Equals(job.ParentStartTicks)||!Same(parent.MainModule.FileName,Child(root,"MibeRen.exe")))throw new IOException("Parent identity mismatch");if(!parent.WaitForExit(30000))throw new IOException("Launcher has not exited");}}catch(ArgumentException){}
+  RequireNoGame(job.GameRoot); int deleted=0,preserved=0,busy=0;
+  foreach(var f in ledger.Files){var path=Child(root,f.Path); bool changed;bool existed=File.Exists(path); if(DeleteVerified(path,f.Sha256,out changed)){if(existed)deleted++;} else if(changed)preserved++;else busy++;}
   // Cleanup runs only when no file is busy. The lock file is removed only when it is empty.
-  if(busy==0){ bool changed;if(!DeleteVerified(lp,j.LedgerHash,out changed))throw new IOException("Ledger cleanup busy"); string lk=Child(root,".launcher-install.lock");if(File.Exists(lk)&&new FileInfo(lk).Length==0)File.Delete(lk); Registry.CurrentUser.DeleteSubKeyTree(uk,false);
+  if(busy==0){ bool changed;if(!DeleteVerified(ledgerPath,job.LedgerHash,out changed))throw new IOException("Ledger cleanup busy"); string lockPath=Child(root,".launcher-install.lock");if(File.Exists(lockPath)&&new FileInfo(lockPath).Length==0)File.Delete(lockPath); Registry.CurrentUser.DeleteSubKeyTree(uninstallKey,false);
    // Innermost folder first, so each parent can become empty; non-empty folders stay.
    foreach(string d in new[]{Path.Combine(root,"Assets","Installed"),Path.Combine(root,"Assets"),root}) if(Directory.Exists(d)&&!Directory.EnumerateFileSystemEntries(d).Any())Directory.Delete(d,false);
   }
